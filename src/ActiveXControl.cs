@@ -9,7 +9,7 @@ namespace SyteTro
         //IDispatch
         private const string _IID_IDispatch = "{00020400-0000-0000-C000-000000000046}";
         //IDispatchEx
-        private const string _IID_IDispatchEx = "{a6ef9860-c720-11d0-9337-00a0c90dcaa9}";
+        private const string _IID_IDispatchEx = "{A6EF9860-C720-11D0-9337-00A0C90DCAA9}";
         //IPersistStorage 
         private const string _IID_IPersistStorage = "{0000010A-0000-0000-C000-000000000046}";
         //IPersistStream
@@ -26,7 +26,7 @@ namespace SyteTro
         public int GetInterfaceSafetyOptions(ref Guid riid, ref int pdwSupportedOptions, ref int pdwEnabledOptions)
         {
             int Rslt = E_FAIL;
-            string strGUID = riid.ToString("B");
+            string strGUID = riid.ToString("B").ToUpper();
 
             //we support both of these two options and in both cases we will
             //set the enabled flags, but only return S_OK
@@ -55,7 +55,7 @@ namespace SyteTro
         public int SetInterfaceSafetyOptions(ref Guid riid, int dwOptionSetMask, int dwEnabledOptions)
         {
             int Rslt = E_FAIL;
-            string strGUID = riid.ToString("B");
+            string strGUID = riid.ToString("B").ToUpper();
 
             switch (strGUID)
             {

@@ -49,6 +49,41 @@ namespace SyteTro
         public const uint CALG_SM2_KEYX = ALG_CLASS_KEY_EXCHANGE | ALG_TYPE_SM2 | ALG_SID_SM2_ANY;
         public const uint CALG_SM3 = ALG_CLASS_HASH | ALG_TYPE_ANY | ALG_SID_SM3;
         public const uint KP_CERTIFICATE = 26;
+        public const uint PUBLICKEYBLOB = 0x6;
+        public const uint CALG_SHA1 = 0x00008004;
+        // 密钥位长在高16位
+        public const uint ECC_256BIT_FLAG = 256 << 16;
+        public const uint CRYPT_EXPORTABLE = 0x00000001;
+
+        public enum RSA_KEY_EXPORTABLE_PFLAG : uint
+        {
+            RSA_1024BITKEY = (1024 << 16) | CRYPT_EXPORTABLE,
+            RSA_2048BITKEY = (2048 << 16) | CRYPT_EXPORTABLE
+        }
+
+        /// <summary>
+        /// CRYPT_KEY_SIGN_MESSAGE_PARA
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public class PCRYPT_KEY_SIGN_MESSAGE_PARA
+        {
+            public uint cbSize;
+            public uint dwMsgAndCertEncodingType;
+            public IntPtr hCryptProv;
+            public uint dwKeySpec;
+            public CRYPT_ALGORITHM_IDENTIFIER HashAlgorithm;
+            public IntPtr pvHashAuxInfo;
+            public CRYPT_ALGORITHM_IDENTIFIER PubKeyAlgorithm;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct CRYPT_ALGORITHM_IDENTIFIER
+        {
+            [MarshalAs(UnmanagedType.LPStr)]
+            public string pszObjId;
+            public uint cbData;
+            public IntPtr pbData;
+        }
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool CryptAcquireContext(

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Collections;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
@@ -257,7 +258,7 @@ namespace SyteTro
                                                 signBlob.r = signBlob2.Skip(32).Take(32).ToArray();
                                                 signBlob.s = signBlob2.Skip(96).Take(32).ToArray();
                                                 AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
-                                                DerSequence bitString = new DerSequence(new DerInteger(signBlob.r), new DerInteger(signBlob.s));
+                                                DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
                                                 DerBitString result = new DerBitString(bitString);
                                                 rtnBase64CSR = Convert.ToBase64String((new DerSequence(new DerSequence(TBCC), algorithm2, result)).GetEncoded());
                                             }
@@ -371,7 +372,7 @@ namespace SyteTro
                                                 signBlob.s = signBlob2.Skip(96).Take(32).ToArray();
 
                                                 AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
-                                                DerSequence bitString = new DerSequence(new DerInteger(signBlob.r), new DerInteger(signBlob.s));
+                                                DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
                                                 string bitString2 = Hex.ToHexString(bitString.GetDerEncoded());
                                                 bool verifyResult = SMCrypto.VerifySign(aoDER, Org.BouncyCastle.Utilities.Encoders.Hex.Decode(publicKey), bitString.GetDerEncoded(), null);
                                                 DerBitString result = new DerBitString(bitString);
@@ -512,7 +513,7 @@ namespace SyteTro
 
 
                 AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
-                DerSequence bitString = new DerSequence(new DerInteger(signBlob.r), new DerInteger(signBlob.s));
+                DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
                 string bitString2 = Hex.ToHexString(bitString.GetDerEncoded());
 
                 DerBitString result = new DerBitString(bitString);
@@ -871,7 +872,7 @@ namespace SyteTro
                 #endregion
 
                 AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
-                DerSequence bitString = new DerSequence(new DerInteger(signBlob.r), new DerInteger(signBlob.s));
+                DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
 
                 DerBitString result = new DerBitString(bitString);
                 rtnBase64P10 = Convert.ToBase64String((new DerSequence(new DerSequence(TBCC), algorithm2, result)).GetEncoded());
@@ -1009,7 +1010,7 @@ namespace SyteTro
                                                     }
                                                     #endregion
                                                     AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
-                                                    DerSequence bitString = new DerSequence(new DerInteger(signBlob.r), new DerInteger(signBlob.s));
+                                                    DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
                                                     DerBitString result = new DerBitString(bitString);
                                                     rtnBase64P10 = Convert.ToBase64String((new DerSequence(new DerSequence(TlistTemp), algorithm2, result)).GetEncoded());
                                                 }
