@@ -73,11 +73,12 @@ namespace ScriptHost
             if (method == null) throw new ArgumentException("no member " + args.Count + " arguments: " + name[1]);
             ParameterInfo[] parameters = method.GetParameters();
             object[] values = parameters.Select(p => p.Position < args.Count ? Convert(args[p.Position], p.ParameterType) : p.DefaultValue).ToArray();
-            string result = Format(method.Invoke(target, values));
+            object returned = method.Invoke(target, values);
+            string result = method.ReturnType == typeof(void) ? "" : Format(returned);
             // ref参数（如 GetInterfaceSafetyOptions 的选项）随结果输出
             foreach (ParameterInfo p in parameters.Where(p => p.ParameterType.IsByRef))
                 result += " " + p.Name + "=" + Format(values[p.Position]);
-            return method.ReturnType == typeof(void) ? result.Trim() : result;
+            return result.Trim();
         }
 
         private static bool Convertible(string text, Type type)
