@@ -10,6 +10,6 @@ rm -rf run && mkdir run
 cp src/hrpdfca.json 'run/\hrpdfca.json'
 cp src/csjconfig.json 'run/\csjconfig.json'
 cp stubs/build/SKF_APP.dll 'run/\SKF_APP.dll'
-bash stubs/make-token.sh run/token "${1:-111111}"
+bash stubs/make-token.sh run/token "${1-111111}"
 cd run
 SYTETRO_TOKEN="$PWD/token" exec mono ../example/bin/ScriptHost.exe
