@@ -92,14 +92,6 @@ static void reverse(unsigned char *p, size_t n)
     }
 }
 
-static void put32(unsigned char *p, uint32_t v)
-{
-    p[0] = (unsigned char)v;
-    p[1] = (unsigned char)(v >> 8);
-    p[2] = (unsigned char)(v >> 16);
-    p[3] = (unsigned char)(v >> 24);
-}
-
 int CryptAcquireContext(void **phProv, const char *container, const char *provider,
                         uint32_t provType, uint32_t flags)
 {
@@ -226,14 +218,14 @@ int CryptExportKey(void *hKey, void *hExpKey, uint32_t blobType, uint32_t flags,
     pbData[1] = 2;
     if (rsa)
     {
-        put32(pbData + 4, key->spec == AT_KEYEXCHANGE ? 0xA400u : 0x2400u);
-        put32(pbData + 8, 0x31415352u);
-        put32(pbData + 12, bits);
+        put_le32(pbData + 4, key->spec == AT_KEYEXCHANGE ? 0xA400u : 0x2400u);
+        put_le32(pbData + 8, 0x31415352u);
+        put_le32(pbData + 12, bits);
         if (EVP_PKEY_get_bn_param(key->key, OSSL_PKEY_PARAM_RSA_N, &n)
             && EVP_PKEY_get_bn_param(key->key, OSSL_PKEY_PARAM_RSA_E, &e)
             && BN_bn2lebinpad(n, pbData + 20, (int)(bits / 8)) == (int)(bits / 8))
         {
-            put32(pbData + 16, (uint32_t)BN_get_word(e));
+            put_le32(pbData + 16, (uint32_t)BN_get_word(e));
             ok = 1;
         }
         BN_free(n);
@@ -241,8 +233,8 @@ int CryptExportKey(void *hKey, void *hExpKey, uint32_t blobType, uint32_t flags,
     }
     else
     {
-        put32(pbData + 4, key->spec == AT_KEYEXCHANGE ? CALG_SM2_KEYX : CALG_SM2_SIGN);
-        put32(pbData + 8, 256);
+        put_le32(pbData + 4, key->spec == AT_KEYEXCHANGE ? CALG_SM2_KEYX : CALG_SM2_SIGN);
+        put_le32(pbData + 8, 256);
         if (sm2_public_xy(key->key, x, y) == 0)
         {
             reverse(x, 32);

@@ -111,10 +111,7 @@ static X509 *b64_cert(const char *s)
 {
     long len;
     unsigned char *der = b64dec(s, &len);
-    const unsigned char *p = der;
-    X509 *cert = der ? d2i_X509(NULL, &p, len) : NULL;
-    free(der);
-    return cert;
+    return der_cert(der, len);
 }
 
 /* A certificate file, DER or PEM. */
@@ -189,14 +186,6 @@ static int finish(int ok, FILE *in, FILE *out, const char *dst, X509 *cert)
         remove(dst);
     X509_free(cert);
     return ok;
-}
-
-static void put_le32(unsigned char *p, uint32_t v)
-{
-    p[0] = (unsigned char)v;
-    p[1] = (unsigned char)(v >> 8);
-    p[2] = (unsigned char)(v >> 16);
-    p[3] = (unsigned char)(v >> 24);
 }
 
 static uint32_t get_le32(const unsigned char *p)

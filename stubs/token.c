@@ -118,14 +118,27 @@ int token_save_key(const char *rel, EVP_PKEY *key)
     return rv;
 }
 
+X509 *der_cert(unsigned char *der, long len)
+{
+    const unsigned char *p = der;
+    X509 *cert = der ? d2i_X509(NULL, &p, len) : NULL;
+    free(der);
+    return cert;
+}
+
 X509 *token_cert(const char *rel)
 {
     long len;
-    unsigned char *buf = token_read(rel, &len);
-    const unsigned char *p = buf;
-    X509 *cert = buf ? d2i_X509(NULL, &p, len) : NULL;
-    free(buf);
-    return cert;
+    unsigned char *der = token_read(rel, &len);
+    return der_cert(der, len);
+}
+
+void put_le32(unsigned char *p, uint32_t v)
+{
+    p[0] = (unsigned char)v;
+    p[1] = (unsigned char)(v >> 8);
+    p[2] = (unsigned char)(v >> 16);
+    p[3] = (unsigned char)(v >> 24);
 }
 
 EVP_PKEY *sm2_generate(void)

@@ -1,11 +1,12 @@
 /*
  * Shared by the stand-ins in this folder (not part of any product): the token folder that plays
- * the USB key's storage, named by the environment variable SYTETRO_TOKEN, and the SM2 helpers
- * that the SKF and CSP stand-ins both need. stubs/make-token.sh lays such a folder out.
+ * the USB key's storage, named by the environment variable SYTETRO_TOKEN, and the SM2, certificate
+ * and byte helpers that more than one stand-in needs. stubs/make-token.sh lays such a folder out.
  */
 #ifndef SYTETRO_TOKEN_H
 #define SYTETRO_TOKEN_H
 #include <stddef.h>
+#include <stdint.h>
 #include <openssl/evp.h>
 #include <openssl/x509.h>
 
@@ -23,6 +24,10 @@ int token_write(const char *rel, const void *data, long len);
 EVP_PKEY *token_key(const char *rel);
 int token_save_key(const char *rel, EVP_PKEY *key);
 X509 *token_cert(const char *rel);
+/* The certificate in der (malloc'd, freed here; NULL gives NULL). */
+X509 *der_cert(unsigned char *der, long len);
+/* v little-endian into p[0..3]. */
+void put_le32(unsigned char *p, uint32_t v);
 
 /* A new SM2 key pair. */
 EVP_PKEY *sm2_generate(void);
