@@ -214,14 +214,11 @@ namespace SyteTro
         private IntPtr OpenApplication(out IntPtr phDev)
         {
             phDev = IntPtr.Zero;
-            SKF_EnumDev enumDev = (SKF_EnumDev)LibraryHelper.Invoke("SKF_EnumDev", typeof(SKF_EnumDev));
-            if (enumDev == null) return IntPtr.Zero;
-            IntPtr ptrSize;
-            if (enumDev(true, null, out ptrSize) != 0 || (int)ptrSize <= 0) return IntPtr.Zero;
-            StringBuilder nameList = new StringBuilder((int)ptrSize);
-            enumDev(true, nameList, out ptrSize);
+            string devName = EnumDev(LibraryHelper);
+            if (string.IsNullOrEmpty(devName)) return IntPtr.Zero;
             SKF_ConnectDev connectDev = (SKF_ConnectDev)LibraryHelper.Invoke("SKF_ConnectDev", typeof(SKF_ConnectDev));
-            if (connectDev(nameList.ToString(), out phDev) != 0) return IntPtr.Zero;
+            if (connectDev(devName, out phDev) != 0) return IntPtr.Zero;
+            IntPtr ptrSize;
             SKF_EnumApplication enumApplication = (SKF_EnumApplication)LibraryHelper.Invoke("SKF_EnumApplication", typeof(SKF_EnumApplication));
             if (enumApplication(phDev, null, out ptrSize) != 0) return IntPtr.Zero;
             StringBuilder appName = new StringBuilder((int)ptrSize);
@@ -229,6 +226,19 @@ namespace SyteTro
             SKF_OpenApplication openApplication = (SKF_OpenApplication)LibraryHelper.Invoke("SKF_OpenApplication", typeof(SKF_OpenApplication));
             IntPtr phApplication;
             return openApplication(phDev, appName.ToString(), out phApplication) == 0 ? phApplication : IntPtr.Zero;
+        }
+
+        /// <summary>
+        /// 枚举已插入的设备，返回第一个设备名，失败返回null
+        /// </summary>
+        internal static string EnumDev(NotHostingDLLHandler libraryHelper)
+        {
+            SKF_EnumDev enumDev = (SKF_EnumDev)libraryHelper.Invoke("SKF_EnumDev", typeof(SKF_EnumDev));
+            if (enumDev == null) return null;
+            IntPtr ptrSize;
+            if (enumDev(true, null, out ptrSize) != 0 || (int)ptrSize <= 0) return null;
+            StringBuilder nameList = new StringBuilder((int)ptrSize);
+            return enumDev(true, nameList, out ptrSize) == 0 ? nameList.ToString() : null;
         }
 
         private void ReadContainer(IntPtr phApplication, string containerName)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using System.Web.Script.Serialization;
 
 namespace SyteTro.Pdf.ca.crypto.lib
@@ -41,12 +40,7 @@ namespace SyteTro.Pdf.ca.crypto.lib
         {
             using (NotHostingDLLHandler LibraryHelper = new NotHostingDLLHandler(skfPath))
             {
-                SKFHelper.SKF_EnumDev SKF_EnumDev = (SKFHelper.SKF_EnumDev)LibraryHelper.Invoke("SKF_EnumDev", typeof(SKFHelper.SKF_EnumDev));
-                if (SKF_EnumDev == null) return false;
-                IntPtr ptrSize = IntPtr.Zero;
-                if (SKF_EnumDev(true, null, out ptrSize) != 0 || (int)ptrSize <= 0) return false;
-                StringBuilder pszNameList = new StringBuilder((int)ptrSize);
-                return SKF_EnumDev(true, pszNameList, out ptrSize) == 0 && pszNameList.Length > 0;
+                return !string.IsNullOrEmpty(SKFHelper.EnumDev(LibraryHelper));
             }
         }
     }
