@@ -31,7 +31,7 @@ namespace SyteTro
         /// <summary>
         /// 不信任CA导入
         /// </summary>
-        private static bool ImportTWCert(string skfPath, string szContainerName, TWDataModel dataModel)
+        private static bool ImportTWCert(string skfPath, string szContainerName, string szPIN, TWDataModel dataModel)
         {
             bool rv = false;
             try
@@ -116,7 +116,7 @@ namespace SyteTro
                                     {
                                         SKFHelper.SKF_VerifyPIN verifyPIN = (SKFHelper.SKF_VerifyPIN)dllHandler.Invoke("SKF_VerifyPIN", typeof(SKFHelper.SKF_VerifyPIN));
                                         int lpRetryCount = 0;
-                                        retVal = verifyPIN(phApp, 1, "88888888" , out lpRetryCount);
+                                        retVal = verifyPIN(phApp, 1, szPIN, out lpRetryCount);
                                         if (retVal == 0)
                                         {
                                             byte[] bytes_cer = System.Convert.FromBase64String(certInfo.signCertBuf);
@@ -158,7 +158,7 @@ namespace SyteTro
             }
             catch (Exception ex)
             {
-
+                LogHelper.ShowMsg("ImportTWCert:" + ex);
             }
 
             return rv;
@@ -227,13 +227,13 @@ namespace SyteTro
 
             // 生成最终的RSA私钥数据结构
             RsaPrivateKeyStructure rsaPrivateKeyStructure = RsaPrivateKeyStructure.GetInstance(privateData);
-            byte[] modulus = rsaPrivateKeyStructure.Modulus.ToByteArray().Take(bitlen / 8).ToArray(); Array.Reverse(modulus);
-            byte[] prime1 = rsaPrivateKeyStructure.Prime1.ToByteArray().Take(bitlen / 16).ToArray(); Array.Reverse(prime1);
-            byte[] prime2 = rsaPrivateKeyStructure.Prime2.ToByteArray().Take(bitlen / 16).ToArray(); Array.Reverse(prime2);
-            byte[] exponent1 = rsaPrivateKeyStructure.Exponent1.ToByteArray().Take(bitlen / 16).ToArray(); Array.Reverse(exponent1);
-            byte[] exponent2 = rsaPrivateKeyStructure.Exponent2.ToByteArray().Take(bitlen / 16).ToArray(); Array.Reverse(exponent2);
-            byte[] coefficient = rsaPrivateKeyStructure.Coefficient.ToByteArray().Take(bitlen / 16).ToArray(); Array.Reverse(coefficient);
-            byte[] privateExponent = rsaPrivateKeyStructure.PrivateExponent.ToByteArray().Take(bitlen / 8).ToArray(); Array.Reverse(privateExponent);
+            byte[] modulus = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 8, rsaPrivateKeyStructure.Modulus); Array.Reverse(modulus);
+            byte[] prime1 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Prime1); Array.Reverse(prime1);
+            byte[] prime2 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Prime2); Array.Reverse(prime2);
+            byte[] exponent1 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Exponent1); Array.Reverse(exponent1);
+            byte[] exponent2 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Exponent2); Array.Reverse(exponent2);
+            byte[] coefficient = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Coefficient); Array.Reverse(coefficient);
+            byte[] privateExponent = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 8, rsaPrivateKeyStructure.PrivateExponent); Array.Reverse(privateExponent);
 
 
             PUBLICKEYSTRUC publickeystruc = new PUBLICKEYSTRUC();
@@ -315,12 +315,13 @@ namespace SyteTro
                 if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, 1, 0xF0000000))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
-
+                    return rv;
                 }
                 IntPtr hSignKey = IntPtr.Zero;
                 if (!CryptoAPIHelper.CryptGetUserKey(prov, 2, ref hSignKey))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGetUserKey");
+                    return rv;
                 }
                 //导入签名证书
                 if (!CryptoAPIHelper.CryptSetKeyParam(hSignKey, CryptoAPIHelper.KP_CERTIFICATE, Convert.FromBase64String(signCert), 0))
@@ -340,7 +341,7 @@ namespace SyteTro
                     if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, 1, 0xF0000000))
                     {
                         CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
-
+                        return rv;
                     }
 
                     //导入私钥
@@ -352,7 +353,9 @@ namespace SyteTro
                     if (!CryptoAPIHelper.CryptSetKeyParam(hKey, CryptoAPIHelper.KP_CERTIFICATE, Convert.FromBase64String(encryptCert_PublickeyCert), 0))
                     {
                         CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptSetKeyParam");
+                        return rv;
                     }
+                    rv = true;
 
                 }
                 else
@@ -375,7 +378,7 @@ namespace SyteTro
                         if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, 1, 0xF0000000))
                         {
                             CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
-
+                            return rv;
                         }
 
                         //导入私钥  
@@ -387,7 +390,9 @@ namespace SyteTro
                         if (!CryptoAPIHelper.CryptSetKeyParam(hKey, CryptoAPIHelper.KP_CERTIFICATE, Convert.FromBase64String(encryptCert_PublickeyCert), 0))
                         {
                             CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptSetKeyParam");
+                            return rv;
                         }
+                        rv = true;
                     }
                     else
                     {
@@ -395,12 +400,13 @@ namespace SyteTro
                         if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, 1, 0xF0000000))
                         {
                             CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
-
+                            return rv;
                         }
                         hSignKey = IntPtr.Zero;
                         if (!CryptoAPIHelper.CryptGetUserKey(prov, 1, ref hSignKey))
                         {
                             CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGetUserKey");
+                            return rv;
                         }
                         uint dataLen = 128;
                         byte[] key1_bytes = Convert.FromBase64String(key1);
@@ -438,8 +444,7 @@ namespace SyteTro
             }
             catch (Exception e)
             {
-
-
+                LogHelper.ShowMsg("ImportCFCACert:" + e);
             }
 
             return rv;
