@@ -161,6 +161,9 @@ namespace SyteTro
         );
 
         [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool CryptDestroyKey(IntPtr hKey);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool CryptSetKeyParam(IntPtr hKey, uint dwParam, byte[] pbData, uint dwFlags);
 
         [DllImport("advapi32.dll", SetLastError = true)]

@@ -173,7 +173,7 @@ namespace SyteTro
             return start;
         }
 
-        public static string GetSM2TWP104SKF(string skfPath,  string szContainerName)
+        public static string GetSM2TWP104SKF(string skfPath,  string szContainerName, string szPIN = "111111")
         {
             string rtnBase64CSR = "";
             try
@@ -209,7 +209,7 @@ namespace SyteTro
                                 {
                                     SKFHelper.SKF_VerifyPIN SKF_VerifyPIN = (SKFHelper.SKF_VerifyPIN)LibraryHelper.Invoke("SKF_VerifyPIN", typeof(SKFHelper.SKF_VerifyPIN));
                                     int RetryCount = 0;
-                                    iRes = SKF_VerifyPIN(phApplication, 1, "111111", out RetryCount);//验证pin码
+                                    iRes = SKF_VerifyPIN(phApplication, 1, szPIN, out RetryCount);//验证pin码
                                     if (iRes == 0)
                                     {
                                         IntPtr phContainer = IntPtr.Zero;
@@ -280,7 +280,7 @@ namespace SyteTro
             return rtnBase64CSR;
         }
 
-        public static string GetSM2GMP104SKF(string skfPath, string szContainerName)
+        public static string GetSM2GMP104SKF(string skfPath, string szContainerName, string szPIN = "123456")
         {
             string rtnBase64CSR = "";
             try
@@ -316,7 +316,7 @@ namespace SyteTro
                                 {
                                     SKFHelper.SKF_VerifyPIN SKF_VerifyPIN = (SKFHelper.SKF_VerifyPIN)LibraryHelper.Invoke("SKF_VerifyPIN", typeof(SKFHelper.SKF_VerifyPIN));
                                     int RetryCount = 0;
-                                    iRes = SKF_VerifyPIN(phApplication, 1, "123456", out RetryCount);//验证pin码
+                                    iRes = SKF_VerifyPIN(phApplication, 1, szPIN, out RetryCount);//验证pin码
                                     if (iRes == 0)
                                     {
                                         IntPtr phContainer = IntPtr.Zero;
@@ -662,6 +662,7 @@ namespace SyteTro
                 }
                 string pc = "111111";
                 byte[] pb = Encoding.UTF8.GetBytes(pc);
+                pb = new DerSequence(TlistTemp).GetDerEncoded();
                 if (!CryptoAPIHelper.CryptHashData(phHash, pb, pb.Length, 0))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptHashData");
@@ -782,47 +783,6 @@ namespace SyteTro
 
 
 
-                IntPtr phHash = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptCreateHash(phProv, 0x800F, IntPtr.Zero, 0, ref phHash))
-                {
-                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptCreateHash");
-                    return rtnBase64P10;
-                }
-                string id = "111111";
-                byte[] aoDER = Encoding.UTF8.GetBytes(id);
-                if (!CryptoAPIHelper.CryptHashData(phHash, aoDER, aoDER.Length, 0))
-                {
-                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptHashData");
-                    return rtnBase64P10;
-                }
-                UInt32 sigdatalen = 0;
-                if (!CryptoAPIHelper.CryptSignHash(phHash, CryptoAPIHelper.AT_SIGNATURE, null, 0, null, ref sigdatalen))
-                {
-                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptSignHashA");
-                    return rtnBase64P10;
-                }
-                byte[] sigdata = new byte[sigdatalen];
-                if (!CryptoAPIHelper.CryptSignHashA(phHash, CryptoAPIHelper.AT_SIGNATURE, null, 0, sigdata, ref sigdatalen))
-                {
-                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptSignHashA");
-                    return rtnBase64P10;
-                }
-                if (!CryptoAPIHelper.CryptDestroyHash(phHash))
-                {
-                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptDestroyHash");
-                }
-                string selfsig = Hex.ToHexString(sigdata);
-
-                SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
-                signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
-                signBlob.r = sigdata.Skip(0).Take(32).ToArray();
-                signBlob.s = sigdata.Skip(32).Take(32).ToArray();
-
-
-
-
-
-
                 string publicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(stEncrypttWrappedPubKey.XCoordinate))
                     .Append(Hex.ToHexString(stEncrypttWrappedPubKey.YCoordinate))
                     .ToString();
@@ -871,6 +831,43 @@ namespace SyteTro
 
                 #endregion
 
+                IntPtr phHash = IntPtr.Zero;
+                if (!CryptoAPIHelper.CryptCreateHash(phProv, 0x800F, IntPtr.Zero, 0, ref phHash))
+                {
+                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptCreateHash");
+                    return rtnBase64P10;
+                }
+                byte[] aoDER = new DerSequence(TBCC).GetDerEncoded();
+                if (!CryptoAPIHelper.CryptHashData(phHash, aoDER, aoDER.Length, 0))
+                {
+                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptHashData");
+                    return rtnBase64P10;
+                }
+                UInt32 sigdatalen = 0;
+                if (!CryptoAPIHelper.CryptSignHash(phHash, CryptoAPIHelper.AT_SIGNATURE, null, 0, null, ref sigdatalen))
+                {
+                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptSignHashA");
+                    return rtnBase64P10;
+                }
+                byte[] sigdata = new byte[sigdatalen];
+                if (!CryptoAPIHelper.CryptSignHashA(phHash, CryptoAPIHelper.AT_SIGNATURE, null, 0, sigdata, ref sigdatalen))
+                {
+                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptSignHashA");
+                    return rtnBase64P10;
+                }
+                if (!CryptoAPIHelper.CryptDestroyHash(phHash))
+                {
+                    CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptDestroyHash");
+                }
+                string selfsig = Hex.ToHexString(sigdata);
+
+                SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
+                signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
+                signBlob.r = sigdata.Skip(0).Take(32).ToArray();
+                signBlob.s = sigdata.Skip(32).Take(32).ToArray();
+                Array.Reverse(signBlob.r);
+                Array.Reverse(signBlob.s);
+
                 AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
                 DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
 
@@ -889,7 +886,7 @@ namespace SyteTro
             return rtnBase64P10;
         }
 
-        public static string GetSKFCFCAP10(int keylength, string provider, string container)
+        public static string GetSKFCFCAP10(int keylength, string provider, string container, string szPIN = "")
         {
             string rtnBase64P10 = "";
             try
@@ -925,7 +922,7 @@ namespace SyteTro
                                 {
                                     SKFHelper.SKF_VerifyPIN SKF_VerifyPIN = (SKFHelper.SKF_VerifyPIN)LibraryHelper.Invoke("SKF_VerifyPIN", typeof(SKFHelper.SKF_VerifyPIN));
                                     int RetryCount = 0;
-                                    iRes = SKF_VerifyPIN(phApplication, 1, "", out RetryCount);//验证pin码
+                                    iRes = SKF_VerifyPIN(phApplication, 1, szPIN, out RetryCount);//验证pin码
                                     if (iRes == 0)
                                     {
                                         IntPtr phContainer = IntPtr.Zero;
@@ -943,30 +940,10 @@ namespace SyteTro
                                                 iRes = SKF_GenECCKeyPair(phContainer, 0x00020100, pBlob);
                                                 if (iRes == 0)
                                                 {
-                                                    SKFHelper.SKF_DigestInit SKF_DigestInit = (SKFHelper.SKF_DigestInit)LibraryHelper.Invoke("SKF_DigestInit", typeof(SKFHelper.SKF_DigestInit));
-                                                    string id = "1234567812345678";
-                                                    IntPtr phHash = IntPtr.Zero;
-                                                    iRes = SKF_DigestInit(phDev, 1, accBlobs, id, id.Length, out phHash);
-                                                    string DataString = "123";
-                                                    SKFHelper.SKF_Digest SKF_Digest = (SKFHelper.SKF_Digest)LibraryHelper.Invoke("SKF_Digest", typeof(SKFHelper.SKF_Digest));
-                                                    int Len = 0;
-                                                    Len = 32;
-                                                    Byte[] EncDataLen = new Byte[Len];
-                                                    iRes = SKF_Digest(phHash, Encoding.UTF8.GetBytes(DataString), DataString.Length, EncDataLen, ref Len);
-
-                                                    SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
-                                                    signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
-                                                    Byte[] signBlob2 = new Byte[128];
-                                                    SKFHelper.SKF_ECCSignData SKF_ECCSignData = (SKFHelper.SKF_ECCSignData)LibraryHelper.Invoke("SKF_ECCSignData", typeof(SKFHelper.SKF_ECCSignData));
-                                                    iRes = SKF_ECCSignData(phContainer, EncDataLen, 32, signBlob2);
-                                                    signBlob.r = signBlob2.Skip(32).Take(32).ToArray();
-                                                    signBlob.s = signBlob2.Skip(96).Take(32).ToArray();
-                                                    string d1 = Hex.ToHexString(signBlob.r);
-                                                    string d2 = Hex.ToHexString(signBlob.s);
                                                     SKFHelper.Struct_ECCPUBLICKEYBLOB pks = new SKFHelper.Struct_ECCPUBLICKEYBLOB();
                                                     pks.BitLen = 64;
-                                                    pks.XCoordinate = accBlobs.Skip(36).Take(32).ToArray();
-                                                    pks.YCoordinate = accBlobs.Skip(100).Take(32).ToArray();
+                                                    pks.XCoordinate = pBlob.Skip(36).Take(32).ToArray();
+                                                    pks.YCoordinate = pBlob.Skip(100).Take(32).ToArray();
                                                     string HexPublicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(pks.XCoordinate)).Append(Hex.ToHexString(pks.YCoordinate)).ToString();
                                                     string publicKey = HexPublicKey;
 
@@ -1009,6 +986,26 @@ namespace SyteTro
                                                         TlistTemp.AddOptionalTagged(false, 0, new DerSequence(p10Attribute));
                                                     }
                                                     #endregion
+                                                    SKFHelper.SKF_DigestInit SKF_DigestInit = (SKFHelper.SKF_DigestInit)LibraryHelper.Invoke("SKF_DigestInit", typeof(SKFHelper.SKF_DigestInit));
+                                                    string id = "1234567812345678";
+                                                    IntPtr phHash = IntPtr.Zero;
+                                                    iRes = SKF_DigestInit(phDev, 1, pBlob, id, id.Length, out phHash);
+                                                    byte[] aoDER = new DerSequence(TlistTemp).GetDerEncoded();
+                                                    SKFHelper.SKF_Digest SKF_Digest = (SKFHelper.SKF_Digest)LibraryHelper.Invoke("SKF_Digest", typeof(SKFHelper.SKF_Digest));
+                                                    int Len = 0;
+                                                    Len = 32;
+                                                    Byte[] EncDataLen = new Byte[Len];
+                                                    iRes = SKF_Digest(phHash, aoDER, aoDER.Length, EncDataLen, ref Len);
+
+                                                    SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
+                                                    signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
+                                                    Byte[] signBlob2 = new Byte[128];
+                                                    SKFHelper.SKF_ECCSignData SKF_ECCSignData = (SKFHelper.SKF_ECCSignData)LibraryHelper.Invoke("SKF_ECCSignData", typeof(SKFHelper.SKF_ECCSignData));
+                                                    iRes = SKF_ECCSignData(phContainer, EncDataLen, 32, signBlob2);
+                                                    signBlob.r = signBlob2.Skip(32).Take(32).ToArray();
+                                                    signBlob.s = signBlob2.Skip(96).Take(32).ToArray();
+                                                    string d1 = Hex.ToHexString(signBlob.r);
+                                                    string d2 = Hex.ToHexString(signBlob.s);
                                                     AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
                                                     DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
                                                     DerBitString result = new DerBitString(bitString);
@@ -1020,10 +1017,10 @@ namespace SyteTro
                                 }
                             }
                         }
+                        SKFHelper.SKF_DisConnectDev SKF_DisConnectDev = (SKFHelper.SKF_DisConnectDev)LibraryHelper.Invoke("SKF_DisConnectDev", typeof(SKFHelper.SKF_DisConnectDev));
+                        iRes = SKF_DisConnectDev(phDev);
+                        LogHelper.ShowMsg("SKF_DisConnectDev-status:" + iRes);
                     }
-                    SKFHelper.SKF_DisConnectDev SKF_DisConnectDev = (SKFHelper.SKF_DisConnectDev)LibraryHelper.Invoke("SKF_DisConnectDev", typeof(SKFHelper.SKF_DisConnectDev));
-                    iRes = SKF_DisConnectDev(phDev);
-                    LogHelper.ShowMsg("SKF_DisConnectDev-status:" + iRes);
 
                 }
                 

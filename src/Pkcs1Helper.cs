@@ -7,17 +7,16 @@ namespace SyteTro
         {
         public static byte[] GetRSAP1(string provider, string container, byte[] pbData)
             {
+            IntPtr nCryptProv = IntPtr.Zero;
+            IntPtr hCryptkey = IntPtr.Zero;
+            IntPtr hHash = IntPtr.Zero;
             try
                 {
-                IntPtr nCryptProv = IntPtr.Zero;
-
                 if (!CryptoAPIHelper.CryptAcquireContext(ref nCryptProv, container, provider, CryptoAPIHelper.PROV_RSA_FULL, 0))
                     {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
                     return null;
                     }
-                IntPtr hCryptkey = IntPtr.Zero;
-
                 if (!CryptoAPIHelper.CryptGetUserKey(nCryptProv, CryptoAPIHelper.AT_SIGNATURE, ref hCryptkey))
                     {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGetUserKey");
@@ -25,8 +24,6 @@ namespace SyteTro
                     }
 
                 byte[] sig;
-
-                IntPtr hHash = IntPtr.Zero;
 
                 if (!CryptoAPIHelper.CryptCreateHash(nCryptProv, CryptoAPIHelper.CALG_SHA1, IntPtr.Zero, 0, ref hHash))
                     {
@@ -57,9 +54,16 @@ namespace SyteTro
                 Array.Reverse(sig);
                 return sig;
                 }
-            catch (Exception)
+            catch (Exception ex)
                 {
+                LogHelper.ShowMsg("GetRSAP1:" + ex);
                 return null;
+                }
+            finally
+                {
+                if (hHash != IntPtr.Zero) CryptoAPIHelper.CryptDestroyHash(hHash);
+                if (hCryptkey != IntPtr.Zero) CryptoAPIHelper.CryptDestroyKey(hCryptkey);
+                if (nCryptProv != IntPtr.Zero) CryptoAPIHelper.CryptReleaseContext(nCryptProv, 0);
                 }
             }
         }

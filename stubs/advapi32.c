@@ -393,6 +393,15 @@ int CryptDestroyHash(void *hHash)
     return 1;
 }
 
+int CryptDestroyKey(void *hKey)
+{
+    Key *key = hKey;
+    if (key != NULL)
+        EVP_PKEY_free(key->key);
+    free(key);
+    return 1;
+}
+
 int CryptReleaseContext(void *hProv, int32_t flags)
 {
     (void)flags;

@@ -44,6 +44,17 @@ namespace SyteTro.Tests
             return Asn1Sequence.GetInstance(Asn1Sequence.GetInstance(Convert.FromBase64String(base64))[0]);
         }
 
+        /// <summary>Whether the request's signature verifies over its request info with its own public key.</summary>
+        private static bool Verifies(string base64)
+        {
+            Asn1Sequence request = Asn1Sequence.GetInstance(Convert.FromBase64String(base64));
+            byte[] info = request[0].GetDerEncoded();
+            ISigner signer = SignerUtilities.GetSigner(AlgorithmIdentifier.GetInstance(request[1]).Algorithm);
+            signer.Init(false, PublicKey(Asn1Sequence.GetInstance(request[0])));
+            signer.BlockUpdate(info, 0, info.Length);
+            return signer.VerifySignature(DerBitString.GetInstance(request[2]).GetBytes());
+        }
+
         private static string Subject(Asn1Sequence info)
         {
             return X509Name.GetInstance(info[1]).ToString();
@@ -88,6 +99,7 @@ namespace SyteTro.Tests
                 Assert.True(request.Verify());
                 Assert.Equal(Sm2Point(run, "containers/tw/sm2sign.key"), RequestPoint(request.GetPublicKey()));
                 Assert.Equal("", Pkcs10Helper.GetSM2GMP104SKF("SKF_APP.dll", "gm"));
+                Assert.True(Request(Pkcs10Helper.GetSM2GMP104SKF("SKF_APP.dll", "gm", "111111")).Verify());
             }
             using (RunFolder run = new RunFolder(pin: "123456"))
             {
@@ -96,6 +108,7 @@ namespace SyteTro.Tests
                 Assert.Equal(Sm2Point(run, "containers/gm/sm2sign.key"), RequestPoint(request.GetPublicKey()));
                 Assert.Contains("CN=示例公司", request.GetCertificationRequestInfo().Subject.ToString());
                 Assert.Equal("", Pkcs10Helper.GetSM2TWP104SKF("SKF_APP.dll", "tw"));
+                Assert.True(Request(Pkcs10Helper.GetSM2TWP104SKF("SKF_APP.dll", "tw", "123456")).Verify());
             }
         }
 
@@ -106,10 +119,13 @@ namespace SyteTro.Tests
             {
                 Pkcs10Helper.subjectDN = "CN=cfca skf,O=SyteTro,C=CN";
                 Pkcs10Helper.certType = 2;
-                Asn1Sequence info = CfcaInfo(Pkcs10Helper.GetSKFCFCAP10(256, "", "cf"));
+                string request = Pkcs10Helper.GetSKFCFCAP10(256, "", "cf");
+                Asn1Sequence info = CfcaInfo(request);
                 Assert.Equal("CN=cfca skf,O=SyteTro,C=CN", Subject(info));
                 AssertSm2Attribute(Sm2Point(run, "containers/cf/sm2sign.key"), ExchangeKey(info));
-                Assert.NotEqual(Sm2Point(run, "containers/cf/sm2sign.key"), RequestPoint(PublicKey(info)));
+                Assert.Equal(Sm2Point(run, "containers/cf/sm2sign.key"), RequestPoint(PublicKey(info)));
+                Assert.True(Verifies(request));
+                Assert.Equal("", Pkcs10Helper.GetSKFCFCAP10(256, "", "cf2", "111111"));
             }
         }
 
@@ -152,12 +168,16 @@ namespace SyteTro.Tests
             {
                 Pkcs10Helper.subjectDN = "CN=cfca,O=SyteTro,C=CN";
                 Pkcs10Helper.certType = 2;
-                Asn1Sequence rsa = CfcaInfo(Pkcs10Helper.GetRSACFCAP10(2048, "csp", "rsa"));
+                string rsaRequest = Pkcs10Helper.GetRSACFCAP10(2048, "csp", "rsa");
+                Assert.True(Verifies(rsaRequest));
+                Asn1Sequence rsa = CfcaInfo(rsaRequest);
                 Assert.Equal("CN=cfca,O=SyteTro,C=CN", Subject(rsa));
                 Assert.Equal(((RsaKeyParameters)run.Key("csp/rsa/sign.key")).Modulus, ((RsaKeyParameters)PublicKey(rsa)).Modulus);
                 RsaPublicKeyStructure exchange = RsaPublicKeyStructure.GetInstance(Asn1Object.FromByteArray(ExchangeKey(rsa)));
                 Assert.Equal(((RsaKeyParameters)run.Key("csp/rsa/exch.key")).Modulus, exchange.Modulus);
-                Asn1Sequence sm2 = CfcaInfo(Pkcs10Helper.GetSM2CFCAP10(256, "csp", "sm2"));
+                string sm2Request = Pkcs10Helper.GetSM2CFCAP10(256, "csp", "sm2");
+                Assert.True(Verifies(sm2Request));
+                Asn1Sequence sm2 = CfcaInfo(sm2Request);
                 Assert.Equal("CN=cfca,O=SyteTro,C=CN", Subject(sm2));
                 Assert.Equal(Sm2Point(run, "csp/sm2/sign.key"), RequestPoint(PublicKey(sm2)));
                 AssertSm2Attribute(Sm2Point(run, "csp/sm2/exch.key"), ExchangeKey(sm2));
