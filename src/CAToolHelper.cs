@@ -128,7 +128,7 @@ namespace SyteTro
             {
                 GGZY_SetCertType setCertType = notHostdll.Invoke("GGZY_SetCertType", typeof(GGZY_SetCertType)) as GGZY_SetCertType;
                 setCertType(nCertType);
-                var data = new byte[100];
+                var data = new byte[5000];
                 if (nType == 7) data = new byte[5000];//7 返回的包含证书的链 长度不定
                 JSZY_ParseCert jszy = notHostdll.Invoke("JSZY_ParseCert", typeof(JSZY_ParseCert)) as JSZY_ParseCert;
                 bool b = jszy(sCert, nType, data);

@@ -191,7 +191,7 @@ namespace SyteTro
         {
             Debug.WriteLine(method);
             Win32Exception err = new Win32Exception(errorcode);
-            Debug.WriteLine("Error code:" + err.ErrorCode.ToString());
+            Debug.WriteLine("Error code:" + err.NativeErrorCode.ToString());
             Debug.WriteLine("Error message: " + err.Message);
         }
 

@@ -30,8 +30,9 @@ namespace SyteTro
                 byte[] Buffer = System.Text.Encoding.UTF8.GetBytes(aStrString);
                 return Convert.ToBase64String(DESEncrypt.TransformFinalBlock(Buffer, 0, Buffer.Length));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.ShowMsg("Encrypt3Des:" + ex);
                 return string.Empty;
             }
         }
@@ -62,8 +63,9 @@ namespace SyteTro
                 result = System.Text.Encoding.UTF8.GetString(DESDecrypt.TransformFinalBlock(Buffer, 0, Buffer.Length));
                 return result;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.ShowMsg("Decrypt3Des:" + ex);
                 return string.Empty;
             }
         }
@@ -93,8 +95,9 @@ namespace SyteTro
                 byte[] result = DESDecrypt.TransformFinalBlock(buffer, 0, buffer.Length);
                 return result;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.ShowMsg("Decrypt3Des:" + ex);
                 return null;
             }
         }
@@ -117,8 +120,9 @@ namespace SyteTro
                 byte[] result = DESDecrypt.TransformFinalBlock(buffer, 0, buffer.Length);
                 return result;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.ShowMsg("Decrypt3Des:" + ex);
                 return null;
             }
         }

@@ -440,6 +440,10 @@ namespace SyteTro
                 //读取文件密钥长度
                 br.Read(bBackBuf, 0, ilen);
                 int nKeyFileNameLen = BitConverter.ToInt32(bBackBuf, 0);
+                if (nKeyFileNameLen < 0 || nKeyFileNameLen > fs.Length - 2 * ilen)
+                {
+                    throw new Exception("文件格式错误");
+                }
 
                 byte[] bSetKeyFileName = new byte[nKeyFileNameLen];
                 br.Read(bSetKeyFileName, 0, nKeyFileNameLen);
@@ -447,9 +451,9 @@ namespace SyteTro
                 string base64Key = Convert.ToBase64String(bSetKeyFileName);
                 return base64Key;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw new Exception(ex.Message);
+                throw;
             }
             finally
             {

@@ -16,7 +16,7 @@ namespace SyteTro
         [DllImport("Kernel32.dll", EntryPoint = "LoadLibrary")]
         private static extern IntPtr LoadLibrary(string path);
 
-        [DllImport("Kernel32.dll", EntryPoint = "GetProcAddress")]
+        [DllImport("Kernel32.dll", EntryPoint = "GetProcAddress", SetLastError = true)]
         private static extern IntPtr GetProcAddress(IntPtr lib, string FunName);
 
         [DllImport("kernel32.dll", EntryPoint = "FreeLibrary")]

@@ -298,7 +298,7 @@ void GGZY_SetCertType(int nCertType)
 
 int JSZY_ParseCert(const char *sCert, int nType, unsigned char *out)
 {
-    size_t cap = nType == 7 ? 5000 : 100;
+    size_t cap = 5000;
     X509 *cert;
     BIO *bio = NULL;
     BIGNUM *bn = NULL;

@@ -5,6 +5,7 @@
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
+#include <errno.h>
 #include <stdio.h>
 #include <string.h>
 
@@ -33,9 +34,10 @@ void *LoadLibrary(const char *path)
 
 void *GetProcAddress(void *lib, const char *name)
 {
-    if (lib == NULL || name == NULL)
-        return NULL;
-    return dlsym(lib, name);
+    void *proc = lib == NULL || name == NULL ? NULL : dlsym(lib, name);
+    if (proc == NULL)
+        errno = 127;    /* ERROR_PROC_NOT_FOUND */
+    return proc;
 }
 
 int FreeLibrary(void *lib)

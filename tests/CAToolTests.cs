@@ -2,9 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Xunit;
@@ -59,6 +62,23 @@ namespace SyteTro.Tests
                 Assert.Equal("JSZY Test Root CA", api.GGZY_ParseCert(Path.Combine(run.Token, "ca.crt"), 3));
                 Assert.Equal("", api.GGZY_ParseCert("", 5));
                 Assert.Equal("", api.GGZY_ParseCert(run.At("missing.crt"), 1));
+
+                X509Name name = new X509Name("CN=Test User With A Long Name,OU=Procurement And Tendering Department,O=Jiangsu Public Resource Trading Center,L=Nanjing,ST=Jiangsu,C=CN");
+                IAsymmetricCipherKeyPairGenerator keys = GeneratorUtilities.GetKeyPairGenerator("RSA");
+                keys.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+                AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
+                X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
+                generator.SetSerialNumber(BigInteger.One);
+                generator.SetIssuerDN(name);
+                generator.SetSubjectDN(name);
+                generator.SetNotBefore(DateTime.UtcNow);
+                generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+                generator.SetPublicKey(pair.Public);
+                File.WriteAllBytes(run.At("long.crt"), generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private)).GetEncoded());
+                string subject = api.GGZY_ParseCert(run.At("long.crt"), 1);
+                Assert.Contains("CN=Test User With A Long Name", subject);
+                Assert.Contains("OU=Procurement And Tendering Department", subject);
+                Assert.Contains("O=Jiangsu Public Resource Trading Center", subject);
             }
         }
 
