@@ -115,8 +115,8 @@ namespace SyteTro
             LogHelper.ShowMsg("dll:" + dllPath);
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
-                JSZY_GetKeySN sdf = notHostdll.Invoke("JSZY_GetKeySN", typeof(JSZY_GetKeySN)) as JSZY_GetKeySN;
-                rlt = sdf();
+                JSZY_GetKeySN getKeySN = notHostdll.Invoke("JSZY_GetKeySN", typeof(JSZY_GetKeySN)) as JSZY_GetKeySN;
+                rlt = getKeySN();
             }
             return rlt;
         }
@@ -128,12 +128,11 @@ namespace SyteTro
             {
                 GGZY_SetCertType setCertType = notHostdll.Invoke("GGZY_SetCertType", typeof(GGZY_SetCertType)) as GGZY_SetCertType;
                 setCertType(nCertType);
-                var data = new byte[5000];
-                if (nType == 7) data = new byte[5000];//7 返回的包含证书的链 长度不定
-                JSZY_ParseCert jszy = notHostdll.Invoke("JSZY_ParseCert", typeof(JSZY_ParseCert)) as JSZY_ParseCert;
-                bool b = jszy(sCert, nType, data);
+                var data = new byte[5000];//7 返回的包含证书的链 长度不定
+                JSZY_ParseCert parseCert = notHostdll.Invoke("JSZY_ParseCert", typeof(JSZY_ParseCert)) as JSZY_ParseCert;
+                bool b = parseCert(sCert, nType, data);
                 if (b)
-                    rlt = Encoding.Default.GetString(data).Replace("\0", ""); ;
+                    rlt = Encoding.Default.GetString(data).Replace("\0", "");
             }
             return rlt;
         }
@@ -147,8 +146,8 @@ namespace SyteTro
             bool bRslt = false;
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
-                JSZY_EncryptFile redData = notHostdll.Invoke("JSZY_EncryptFile", typeof(JSZY_EncryptFile)) as JSZY_EncryptFile;
-                bRslt = redData(sSrcFileName, sDstFileName);
+                JSZY_EncryptFile encryptFile = notHostdll.Invoke("JSZY_EncryptFile", typeof(JSZY_EncryptFile)) as JSZY_EncryptFile;
+                bRslt = encryptFile(sSrcFileName, sDstFileName);
             }
             return bRslt;
         }
@@ -160,8 +159,8 @@ namespace SyteTro
             bool bRslt = false;
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
-                JSZY_DecryptFile encData = notHostdll.Invoke("JSZY_DecryptFile", typeof(JSZY_DecryptFile)) as JSZY_DecryptFile;
-                bRslt = encData(sSrcFileName, sDstFileName);
+                JSZY_DecryptFile decryptFile = notHostdll.Invoke("JSZY_DecryptFile", typeof(JSZY_DecryptFile)) as JSZY_DecryptFile;
+                bRslt = decryptFile(sSrcFileName, sDstFileName);
             }
             return bRslt;
         }
@@ -172,8 +171,8 @@ namespace SyteTro
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
                 var pData = new byte[5000];
-                JSZY_EncryptSessionKey encData = notHostdll.Invoke("JSZY_EncryptSessionKey", typeof(JSZY_EncryptSessionKey)) as JSZY_EncryptSessionKey;
-                bool bret = encData(sData, "", pData);
+                JSZY_EncryptSessionKey encryptSessionKey = notHostdll.Invoke("JSZY_EncryptSessionKey", typeof(JSZY_EncryptSessionKey)) as JSZY_EncryptSessionKey;
+                bool bret = encryptSessionKey(sData, "", pData);
                 if (bret)
                     rlt = Encoding.Default.GetString(pData).Replace("\0", "");
             }
@@ -188,8 +187,8 @@ namespace SyteTro
                 using (notHostdll = new NotHostingDLLHandler(dllPath))
                 {
                     var pData = new byte[5000];
-                    JSZY_DecryptSessionKey encData = notHostdll.Invoke("JSZY_DecryptSessionKey", typeof(JSZY_DecryptSessionKey)) as JSZY_DecryptSessionKey;
-                    bool bret = encData(sData, pData);
+                    JSZY_DecryptSessionKey decryptSessionKey = notHostdll.Invoke("JSZY_DecryptSessionKey", typeof(JSZY_DecryptSessionKey)) as JSZY_DecryptSessionKey;
+                    bool bret = decryptSessionKey(sData, pData);
                     LogHelper.WriteMsg("jszy_DecryptSessionKey=" + bret);
                     if (bret)
                     {
@@ -235,8 +234,8 @@ namespace SyteTro
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
                 var pData = new byte[5000];
-                JSZY_EncryptSessionKey jszy = notHostdll.Invoke("JSZY_EncryptSessionKey", typeof(JSZY_EncryptSessionKey)) as JSZY_EncryptSessionKey;
-                bool bret = jszy(sData, sCert, pData);
+                JSZY_EncryptSessionKey encryptSessionKey = notHostdll.Invoke("JSZY_EncryptSessionKey", typeof(JSZY_EncryptSessionKey)) as JSZY_EncryptSessionKey;
+                bool bret = encryptSessionKey(sData, sCert, pData);
                 if (bret)
                     rlt = Encoding.Default.GetString(pData).Replace("\0", "");
             }
@@ -250,8 +249,8 @@ namespace SyteTro
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
                 var pData = new byte[20];
-                JSZY_IsNeedUpdateAssitant IsNeedUpdateAssitant = notHostdll.Invoke("JSZY_IsNeedUpdateAssitant", typeof(JSZY_IsNeedUpdateAssitant)) as JSZY_IsNeedUpdateAssitant;
-                bool bret = IsNeedUpdateAssitant(pData);
+                JSZY_IsNeedUpdateAssitant isNeedUpdateAssitant = notHostdll.Invoke("JSZY_IsNeedUpdateAssitant", typeof(JSZY_IsNeedUpdateAssitant)) as JSZY_IsNeedUpdateAssitant;
+                bool bret = isNeedUpdateAssitant(pData);
                 if (bret)
                     rlt = Encoding.Default.GetString(pData).Replace("\0", "");
             }
@@ -275,8 +274,8 @@ namespace SyteTro
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
                 //返回文件内对称加密信息
-                JSZY_EncryptFileBySessionKey EncryptFileBySessionKey = notHostdll.Invoke("JSZY_EncryptFileBySessionKey", typeof(JSZY_EncryptFileBySessionKey)) as JSZY_EncryptFileBySessionKey;
-                bRslt = EncryptFileBySessionKey(sSrcFileName, sDstFileName);
+                JSZY_EncryptFileBySessionKey encryptFileBySessionKey = notHostdll.Invoke("JSZY_EncryptFileBySessionKey", typeof(JSZY_EncryptFileBySessionKey)) as JSZY_EncryptFileBySessionKey;
+                bRslt = encryptFileBySessionKey(sSrcFileName, sDstFileName);
                 //返回文件内对称加密信息
                 if (bRslt)
                 {
@@ -296,8 +295,8 @@ namespace SyteTro
             bool bRslt = false;
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
-                JSZY_EncryptFileByJTT redData = notHostdll.Invoke("JSZY_EncryptFileByJTT", typeof(JSZY_EncryptFileByJTT)) as JSZY_EncryptFileByJTT;
-                bRslt = redData(sSrcFileName, sDstFileName);
+                JSZY_EncryptFileByJTT encryptFileByJTT = notHostdll.Invoke("JSZY_EncryptFileByJTT", typeof(JSZY_EncryptFileByJTT)) as JSZY_EncryptFileByJTT;
+                bRslt = encryptFileByJTT(sSrcFileName, sDstFileName);
             }
             return bRslt;
         }
@@ -310,8 +309,8 @@ namespace SyteTro
             bool bRslt = false;
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
-                JSZY_DecryptFileByJTT encData = notHostdll.Invoke("JSZY_DecryptFileByJTT", typeof(JSZY_DecryptFileByJTT)) as JSZY_DecryptFileByJTT;
-                bRslt = encData(sSrcFileName, sDstFileName, sSessionKey);
+                JSZY_DecryptFileByJTT decryptFileByJTT = notHostdll.Invoke("JSZY_DecryptFileByJTT", typeof(JSZY_DecryptFileByJTT)) as JSZY_DecryptFileByJTT;
+                bRslt = decryptFileByJTT(sSrcFileName, sDstFileName, sSessionKey);
             }
             return bRslt;
         }
@@ -323,8 +322,8 @@ namespace SyteTro
             bool bRslt = false;
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
-                JSZY_EncryptFileByTbrDevCert encData = notHostdll.Invoke("JSZY_EncryptFileByTbrDevCert", typeof(JSZY_EncryptFileByTbrDevCert)) as JSZY_EncryptFileByTbrDevCert;
-                bRslt = encData(sSrcFileName, sDstFileName, sCert);
+                JSZY_EncryptFileByTbrDevCert encryptFileByTbrDevCert = notHostdll.Invoke("JSZY_EncryptFileByTbrDevCert", typeof(JSZY_EncryptFileByTbrDevCert)) as JSZY_EncryptFileByTbrDevCert;
+                bRslt = encryptFileByTbrDevCert(sSrcFileName, sDstFileName, sCert);
             }
             return bRslt;
         }
@@ -336,8 +335,8 @@ namespace SyteTro
             bool bRslt = false;
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
-                JSZY_DecryptFileByTbrCert encData = notHostdll.Invoke("JSZY_DecryptFileByTbrCert", typeof(JSZY_DecryptFileByTbrCert)) as JSZY_DecryptFileByTbrCert;
-                bRslt = encData(sSrcFileName, sDstFileName);
+                JSZY_DecryptFileByTbrCert decryptFileByTbrCert = notHostdll.Invoke("JSZY_DecryptFileByTbrCert", typeof(JSZY_DecryptFileByTbrCert)) as JSZY_DecryptFileByTbrCert;
+                bRslt = decryptFileByTbrCert(sSrcFileName, sDstFileName);
             }
             return bRslt;
         }
@@ -349,8 +348,8 @@ namespace SyteTro
             bool bRslt = false;
             using (notHostdll = new NotHostingDLLHandler(dllPath))
             {
-                JSZY_SymmetricDecryptFile encData = notHostdll.Invoke("JSZY_SymmetricDecryptFile", typeof(JSZY_SymmetricDecryptFile)) as JSZY_SymmetricDecryptFile;
-                bRslt = encData(sSrcFileName, sDstFileName, sKey);
+                JSZY_SymmetricDecryptFile symmetricDecryptFile = notHostdll.Invoke("JSZY_SymmetricDecryptFile", typeof(JSZY_SymmetricDecryptFile)) as JSZY_SymmetricDecryptFile;
+                bRslt = symmetricDecryptFile(sSrcFileName, sDstFileName, sKey);
             }
             return bRslt;
         }
