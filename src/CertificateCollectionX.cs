@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using SyteTro.Pdf.ca.crypto.lib;
 
 namespace SyteTro
 {
@@ -47,7 +48,7 @@ namespace SyteTro
         public CertificateX SelectEncCertificate()
         {
             if (size == 0) return null;
-            return lisCertificateX.Where(u => u.KeyUsage == 2).FirstOrDefault();
+            return lisCertificateX.Where(u => u.KeyUsage == (int)KeyUsage.Key_Encipherment).FirstOrDefault();
         }
         /// <summary>
         /// 加载证书列表，返回数量

@@ -196,9 +196,9 @@ namespace SyteTro
                 bType = 0x07,
                 bVersion = 0x02,
                 reserved = 0x0001,
-                aiKeyAlg = 0x0000be00
+                aiKeyAlg = CryptoAPIHelper.CALG_SM2_KEYX
             });
-            byte[] sm2privatekeyblob = StructToBytes(new SM2PRIVATEKEYBLOB { AlgID = 0x0000be00, EncryptedPrivateKeyBitLen = (uint)key.Length * 8, EncryptedPrivateKey = ptr });
+            byte[] sm2privatekeyblob = StructToBytes(new SM2PRIVATEKEYBLOB { AlgID = CryptoAPIHelper.CALG_SM2_KEYX, EncryptedPrivateKeyBitLen = (uint)key.Length * 8, EncryptedPrivateKey = ptr });
 
           
             byte[] privateData = publickeystruc.Concat( sm2privatekeyblob).ToArray();
@@ -312,13 +312,13 @@ namespace SyteTro
             try
             {
                 IntPtr prov = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, 1, 0xF0000000))
+                if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, CryptoAPIHelper.PROV_RSA_FULL, CryptoAPIHelper.CRYPT_VERIFYCONTEXT))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
                     return rv;
                 }
                 IntPtr hSignKey = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptGetUserKey(prov, 2, ref hSignKey))
+                if (!CryptoAPIHelper.CryptGetUserKey(prov, CryptoAPIHelper.AT_SIGNATURE, ref hSignKey))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGetUserKey");
                     return rv;
@@ -338,7 +338,7 @@ namespace SyteTro
                     string str11 = Hex.ToHexString(PRIVATEKEYBLOB);
 
                     prov  = IntPtr.Zero;
-                    if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, 1, 0xF0000000))
+                    if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, CryptoAPIHelper.PROV_RSA_FULL, CryptoAPIHelper.CRYPT_VERIFYCONTEXT))
                     {
                         CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
                         return rv;
@@ -375,7 +375,7 @@ namespace SyteTro
                         byte[] PRIVATEKEYBLOB = GetRSA2PRIVATEKEYBLOB(encryptCert_PrivateData);
 
                         prov = IntPtr.Zero;
-                        if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, 1, 0xF0000000))
+                        if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, CryptoAPIHelper.PROV_RSA_FULL, CryptoAPIHelper.CRYPT_VERIFYCONTEXT))
                         {
                             CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
                             return rv;
@@ -397,13 +397,13 @@ namespace SyteTro
                     else
                     {
                         prov = IntPtr.Zero;
-                        if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, 1, 0xF0000000))
+                        if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, CryptoAPIHelper.PROV_RSA_FULL, CryptoAPIHelper.CRYPT_VERIFYCONTEXT))
                         {
                             CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptAcquireContext");
                             return rv;
                         }
                         hSignKey = IntPtr.Zero;
-                        if (!CryptoAPIHelper.CryptGetUserKey(prov, 1, ref hSignKey))
+                        if (!CryptoAPIHelper.CryptGetUserKey(prov, CryptoAPIHelper.AT_KEYEXCHANGE, ref hSignKey))
                         {
                             CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGetUserKey");
                             return rv;

@@ -411,7 +411,7 @@ namespace SyteTro
 
                 UInt32 flag1 = (UInt32)CryptoAPIHelper.ECC_256BIT_FLAG;
                 IntPtr phkey = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptGenKey(phProv, 0xBE00, flag1, ref phkey))
+                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_KEYX, flag1, ref phkey))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGenKey");
                     return rtnBase64P10;
@@ -419,7 +419,7 @@ namespace SyteTro
 
                 UInt32 flag2 = (UInt32)CryptoAPIHelper.ECC_256BIT_FLAG;
                 IntPtr phKey2 = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptGenKey(phProv, 0x3E00, flag2, ref phKey2))
+                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_SIGN, flag2, ref phKey2))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGenKey");
                     return rtnBase64P10;
@@ -474,7 +474,7 @@ namespace SyteTro
                 byte[] aoDER = new DerSequence(TBCC).GetDerEncoded();
 
                 IntPtr phHash = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptCreateHash(phProv, 0x800F, IntPtr.Zero, 0, ref phHash))
+                if (!CryptoAPIHelper.CryptCreateHash(phProv, CryptoAPIHelper.CALG_SM3, IntPtr.Zero, 0, ref phHash))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptCreateHash");
                     return rtnBase64P10;
@@ -712,7 +712,7 @@ namespace SyteTro
 
                 UInt32 flag1 = (UInt32)CryptoAPIHelper.ECC_256BIT_FLAG;
                 IntPtr phkey1 = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptGenKey(phProv, 0xBE00, flag1, ref phkey1))
+                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_KEYX, flag1, ref phkey1))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGenKey");
                     return rtnBase64P10;
@@ -745,7 +745,7 @@ namespace SyteTro
 
                 UInt32 flag2 = flag1;
                 IntPtr phKey2 = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptGenKey(phProv, 0x3E00, flag2, ref phKey2))
+                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_SIGN, flag2, ref phKey2))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGenKey");
                     return rtnBase64P10;
@@ -832,7 +832,7 @@ namespace SyteTro
                 #endregion
 
                 IntPtr phHash = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptCreateHash(phProv, 0x800F, IntPtr.Zero, 0, ref phHash))
+                if (!CryptoAPIHelper.CryptCreateHash(phProv, CryptoAPIHelper.CALG_SM3, IntPtr.Zero, 0, ref phHash))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptCreateHash");
                     return rtnBase64P10;

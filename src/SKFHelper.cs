@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.X509;
+using SyteTro.Pdf.ca.crypto.lib;
 
 namespace SyteTro
 {
@@ -255,7 +256,7 @@ namespace SyteTro
                 if (exportCertificate(phContainer, bSignFlag, pbCert, ref certLen) != 0) continue;
                 X509Certificate2 cert = new X509Certificate2(pbCert.Take(certLen).ToArray());
                 certificate2Collection.Add(cert);
-                lisCertificateX.Add(ToCertificateX(cert, bSignFlag ? 1 : 2, containerName));
+                lisCertificateX.Add(ToCertificateX(cert, bSignFlag ? (int)KeyUsage.Key_Signature : (int)KeyUsage.Key_Encipherment, containerName));
             }
             ((SKF_CloseContainer)LibraryHelper.Invoke("SKF_CloseContainer", typeof(SKF_CloseContainer)))(phContainer);
         }
