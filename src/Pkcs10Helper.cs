@@ -77,11 +77,11 @@ namespace SyteTro
                     return rtnBase64P10;
                 }
                 Array.Reverse(modulus);
-                Org.BouncyCastle.Math.BigInteger pkModulus = new Org.BouncyCastle.Math.BigInteger(1, modulus);
-                Org.BouncyCastle.Math.BigInteger pkExponent = new Org.BouncyCastle.Math.BigInteger(1, Org.BouncyCastle.Utilities.Encoders.Hex.Decode("010001"));
+                BigInteger pkModulus = new BigInteger(1, modulus);
+                BigInteger pkExponent = new BigInteger(1, Hex.Decode("010001"));
                 AsymmetricKeyParameter rsaPublicKey = new RsaKeyParameters(false, pkModulus, pkExponent);
                 subjectDN = "CN=twca";
-                X509Name subject = new X509Name(string.Format(subjectDN));
+                X509Name subject = new X509Name(subjectDN);
                 SubjectPublicKeyInfo publicKeyInfo = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(rsaPublicKey);
                 CertificationRequestInfo info = new CertificationRequestInfo(subject, publicKeyInfo, null);
                 //创建算法标识
@@ -92,9 +92,7 @@ namespace SyteTro
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptCreateHash");
                     return rtnBase64P10;
                 }
-                string pc = "111111";
-                byte[] pb = Encoding.UTF8.GetBytes(pc);
-                pb = info.GetDerEncoded();
+                byte[] pb = info.GetDerEncoded();
                 if (!CryptoAPIHelper.CryptHashData(phHash, pb, pb.Length, 0))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptHashData");
@@ -133,15 +131,13 @@ namespace SyteTro
         {
             byte[] pubKey, priKey;
             SMCrypto.GenerateSm2Key(out pubKey, out priKey);
-            string publicKey = Hex.ToHexString(pubKey);
-            string privateKey = Hex.ToHexString(priKey);
             subjectDN = "CN=twca";
-            X509Name subject = new X509Name(string.Format(subjectDN));
+            X509Name subject = new X509Name(subjectDN);
             Asn1EncodableVector publicKeyInfo = new Asn1EncodableVector();
             DerObjectIdentifier ai1 = new DerObjectIdentifier("1.2.840.10045.2.1");
             DerObjectIdentifier ai2 = new DerObjectIdentifier("1.2.156.10197.1.301");
             DerSequence algorithm = new DerSequence(ai1, ai2);
-            DerBitString value = new DerBitString(Org.BouncyCastle.Utilities.Encoders.Hex.Decode(publicKey));
+            DerBitString value = new DerBitString(pubKey);
             publicKeyInfo.Add(algorithm);
             publicKeyInfo.Add(value);
 
@@ -149,7 +145,6 @@ namespace SyteTro
 
             byte[] aoDER = new DerSequence(TBCC).GetDerEncoded();
             byte[] signResult = SMCrypto.Sign(aoDER, priKey, null);
-            string signResult2 = Hex.ToHexString(signResult);
             SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
             signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
             Asn1Sequence seq = Asn1Sequence.GetInstance(signResult);
@@ -157,20 +152,14 @@ namespace SyteTro
             ie.MoveNext();
             DerInteger rT = (DerInteger)ie.Current;
             signBlob.r = rT.Value.ToByteArray();
-            string rT2 = Hex.ToHexString(signBlob.r);
             ie.MoveNext();
             DerInteger sT = DerInteger.GetInstance(ie.Current);
             signBlob.s = sT.Value.ToByteArray();
-            string sT2 = Hex.ToHexString(signBlob.s);
-            bool verifyResult = SMCrypto.VerifySign(aoDER, pubKey, signResult, null);
             AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
             DerSequence bitString = new DerSequence(new DerInteger(signBlob.r), new DerInteger(signBlob.s));
-            string bitString2 = Hex.ToHexString(bitString.GetDerEncoded());
-            verifyResult = SMCrypto.VerifySign(aoDER, Org.BouncyCastle.Utilities.Encoders.Hex.Decode(publicKey), bitString.GetDerEncoded(), null);
 
             DerBitString result = new DerBitString(bitString);
-            string start = Convert.ToBase64String((new DerSequence(new DerSequence(TBCC), algorithm2, result)).GetEncoded());
-            return start;
+            return Convert.ToBase64String((new DerSequence(new DerSequence(TBCC), algorithm2, result)).GetEncoded());
         }
 
         public static string GetSM2TWP104SKF(string skfPath,  string szContainerName, string szPIN = "111111")
@@ -224,10 +213,9 @@ namespace SyteTro
                                             pks.BitLen = 64;
                                             pks.XCoordinate = pBlob.Skip(36).Take(32).ToArray();
                                             pks.YCoordinate = pBlob.Skip(100).Take(32).ToArray();
-                                            string HexPublicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(pks.XCoordinate)).Append(Hex.ToHexString(pks.YCoordinate)).ToString();
-                                            string publicKey = HexPublicKey;
+                                            string publicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(pks.XCoordinate)).Append(Hex.ToHexString(pks.YCoordinate)).ToString();
                                             string subjectDN = "CN=twca";
-                                            X509Name subject = new X509Name(string.Format(subjectDN));
+                                            X509Name subject = new X509Name(subjectDN);
                                             Asn1EncodableVector publicKeyInfo = new Asn1EncodableVector();
                                             DerObjectIdentifier ai1 = new DerObjectIdentifier("1.2.840.10045.2.1");
                                             DerObjectIdentifier ai2 = new DerObjectIdentifier("1.2.156.10197.1.301");
@@ -247,8 +235,7 @@ namespace SyteTro
                                                 iRes = SKF_DigestInit(phDev, 1, pBlob, id, id.Length, out phHash);
                                                 byte[] EncDataLen = new DerSequence(TBCC).GetDerEncoded();
                                                 SKFHelper.SKF_Digest SKF_Digest = (SKFHelper.SKF_Digest)LibraryHelper.Invoke("SKF_Digest", typeof(SKFHelper.SKF_Digest));
-                                                int Len = 0;
-                                                Len = 32;
+                                                int Len = 32;
                                                 iRes = SKF_Digest(phHash, aoDER, aoDER.Length, EncDataLen, ref Len);
                                                 SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
                                                 signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
@@ -332,10 +319,9 @@ namespace SyteTro
                                             pks.BitLen = 64;
                                             pks.XCoordinate = pBlob.Skip(36).Take(32).ToArray();
                                             pks.YCoordinate = pBlob.Skip(100).Take(32).ToArray();
-                                            string HexPublicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(pks.XCoordinate)).Append(Hex.ToHexString(pks.YCoordinate)).ToString();
-                                            string publicKey = HexPublicKey;
+                                            string publicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(pks.XCoordinate)).Append(Hex.ToHexString(pks.YCoordinate)).ToString();
                                             string subjectDN = "C=CN,ST=北京,O=新一代电力交易平台,OU=111111111111111111,CN=示例公司";
-                                            X509Name subject = new X509Name(string.Format(subjectDN));
+                                            X509Name subject = new X509Name(subjectDN);
                                             Asn1EncodableVector publicKeyInfo = new Asn1EncodableVector();
                                             DerObjectIdentifier ai1 = new DerObjectIdentifier("1.2.840.10045.2.1");
                                             DerObjectIdentifier ai2 = new DerObjectIdentifier("1.2.156.10197.1.301");
@@ -347,8 +333,7 @@ namespace SyteTro
                                             Asn1EncodableVector TBCC = new Asn1EncodableVector(new DerInteger(0), subject, new DerSequence(publicKeyInfo));
 
 
-                                            int Len = 0;
-                                            Len = 32;
+                                            int Len = 32;
                                             Byte[] EncDataLen = new Byte[Len];
 
                                             if (iRes == 0)
@@ -373,8 +358,6 @@ namespace SyteTro
 
                                                 AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
                                                 DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
-                                                string bitString2 = Hex.ToHexString(bitString.GetDerEncoded());
-                                                bool verifyResult = SMCrypto.VerifySign(aoDER, Org.BouncyCastle.Utilities.Encoders.Hex.Decode(publicKey), bitString.GetDerEncoded(), null);
                                                 DerBitString result = new DerBitString(bitString);
                                                 rtnBase64CSR = Convert.ToBase64String((new DerSequence(new DerSequence(TBCC), algorithm2, result)).GetEncoded());
 
@@ -409,7 +392,7 @@ namespace SyteTro
                 }
 
 
-                UInt32 flag1 = (UInt32)CryptoAPIHelper.ECC_256BIT_FLAG;
+                UInt32 flag1 = CryptoAPIHelper.ECC_256BIT_FLAG;
                 IntPtr phkey = IntPtr.Zero;
                 if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_KEYX, flag1, ref phkey))
                 {
@@ -417,7 +400,7 @@ namespace SyteTro
                     return rtnBase64P10;
                 }
 
-                UInt32 flag2 = (UInt32)CryptoAPIHelper.ECC_256BIT_FLAG;
+                UInt32 flag2 = CryptoAPIHelper.ECC_256BIT_FLAG;
                 IntPtr phKey2 = IntPtr.Zero;
                 if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_SIGN, flag2, ref phKey2))
                 {
@@ -440,7 +423,6 @@ namespace SyteTro
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptExportKey");
                     return rtnBase64P10;
                 }
-                string HexPublicKey = Hex.ToHexString(pbData);
                 byte[] XCoordinate = pbData.Skip(12).Take(32).ToArray();
                 byte[] YCoordinate = pbData.Skip(76).Take(32).ToArray();
                 Array.Reverse(XCoordinate);
@@ -460,7 +442,7 @@ namespace SyteTro
                 subjectDN = "CN=twca";
 
 
-                X509Name subject = new X509Name(string.Format(subjectDN));
+                X509Name subject = new X509Name(subjectDN);
                 Asn1EncodableVector publicKeyInfo = new Asn1EncodableVector();
                 DerObjectIdentifier ai1 = new DerObjectIdentifier("1.2.840.10045.2.1");
                 DerObjectIdentifier ai2 = new DerObjectIdentifier("1.2.156.10197.1.301");
@@ -500,11 +482,10 @@ namespace SyteTro
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptDestroyHash");
                 }
-                string selfsig = Hex.ToHexString(sigdata);
 
                 SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
                 signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
-                signBlob.r = sigdata.Skip(0).Take(32).ToArray();
+                signBlob.r = sigdata.Take(32).ToArray();
                 signBlob.s = sigdata.Skip(32).Take(32).ToArray();
                 Array.Reverse(signBlob.r);
                 Array.Reverse(signBlob.s);
@@ -514,7 +495,6 @@ namespace SyteTro
 
                 AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
                 DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
-                string bitString2 = Hex.ToHexString(bitString.GetDerEncoded());
 
                 DerBitString result = new DerBitString(bitString);
                 rtnBase64P10 = Convert.ToBase64String((new DerSequence(new DerSequence(TBCC), algorithm2, result)).GetEncoded());
@@ -621,26 +601,24 @@ namespace SyteTro
 
 
 
-                Org.BouncyCastle.Math.BigInteger pkModulus2 = new Org.BouncyCastle.Math.BigInteger(1, modulus2);
+                BigInteger pkModulus2 = new BigInteger(1, modulus2);
 
-                Org.BouncyCastle.Math.BigInteger pkExponent = new Org.BouncyCastle.Math.BigInteger(1, Org.BouncyCastle.Utilities.Encoders.Hex.Decode("010001"));
+                BigInteger pkExponent = new BigInteger(1, Hex.Decode("010001"));
                 AsymmetricKeyParameter rsaPublicKey = new RsaKeyParameters(false, pkModulus2, pkExponent);
-                X509Name subject = new X509Name(string.Format(subjectDN));
+                X509Name subject = new X509Name(subjectDN);
                 SubjectPublicKeyInfo publicKeyInfo = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(rsaPublicKey);
                 #region 签名者证书
                 Asn1EncodableVector TlistTemp = new Asn1EncodableVector(new DerInteger(0), subject, publicKeyInfo);
                 if (certType == 2)
                 {
                     Asn1EncodableVector p10Attribute = new Asn1EncodableVector();
-                    Asn1EncodableVector pass1 = new Asn1EncodableVector();
-                    pass1.Add(PkcsObjectIdentifiers.Pkcs9AtChallengePassword);
-                    pass1.Add(new DerPrintableString(Encoding.UTF8.GetBytes("111111")));
-                    Asn1EncodableVector pass = pass1;
-                    Asn1EncodableVector exReq1 = new Asn1EncodableVector();
-                    exReq1.Add(new DerObjectIdentifier("1.2.840.113549.1.9.63"));
-                    Asn1EncodableVector exReq = exReq1;
+                    Asn1EncodableVector pass = new Asn1EncodableVector();
+                    pass.Add(PkcsObjectIdentifiers.Pkcs9AtChallengePassword);
+                    pass.Add(new DerPrintableString(Encoding.UTF8.GetBytes("111111")));
+                    Asn1EncodableVector exReq = new Asn1EncodableVector();
+                    exReq.Add(new DerObjectIdentifier("1.2.840.113549.1.9.63"));
                     Asn1EncodableVector attrValue = new Asn1EncodableVector();
-                    DerOctetString tmp2 = new DerOctetString((new RsaPublicKeyStructure(new Org.BouncyCastle.Math.BigInteger(1, modulus1), new Org.BouncyCastle.Math.BigInteger(1, Org.BouncyCastle.Utilities.Encoders.Hex.Decode("010001"))).ToAsn1Object()).ToAsn1Object());
+                    DerOctetString tmp2 = new DerOctetString(new RsaPublicKeyStructure(new BigInteger(1, modulus1), pkExponent));
                     attrValue.Add(new DerInteger(1));
                     attrValue.Add(tmp2);
                     DerOctetString attrValue2 = new DerOctetString(new DerSequence(attrValue).GetEncoded());
@@ -660,9 +638,7 @@ namespace SyteTro
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptCreateHash");
                     return rtnBase64P10;
                 }
-                string pc = "111111";
-                byte[] pb = Encoding.UTF8.GetBytes(pc);
-                pb = new DerSequence(TlistTemp).GetDerEncoded();
+                byte[] pb = new DerSequence(TlistTemp).GetDerEncoded();
                 if (!CryptoAPIHelper.CryptHashData(phHash, pb, pb.Length, 0))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptHashData");
@@ -710,7 +686,7 @@ namespace SyteTro
                 }
 
 
-                UInt32 flag1 = (UInt32)CryptoAPIHelper.ECC_256BIT_FLAG;
+                UInt32 flag1 = CryptoAPIHelper.ECC_256BIT_FLAG;
                 IntPtr phkey1 = IntPtr.Zero;
                 if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_KEYX, flag1, ref phkey1))
                 {
@@ -729,23 +705,16 @@ namespace SyteTro
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptExportKey");
                     return rtnBase64P10;
                 }
-                string HexPublicKey1 = Hex.ToHexString(pbData1);
                 byte[] XCoordinate1 = pbData1.Skip(12).Take(32).ToArray();
                 byte[] YCoordinate1 = pbData1.Skip(76).Take(32).ToArray();
                 Array.Reverse(XCoordinate1);
                 Array.Reverse(YCoordinate1);
-                CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB signpubkey;
-                signpubkey = new CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB();
-                signpubkey.BitLen = 64;
-                signpubkey.XCoordinate = XCoordinate1;
-                signpubkey.YCoordinate = YCoordinate1;
 
 
 
 
-                UInt32 flag2 = flag1;
                 IntPtr phKey2 = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_SIGN, flag2, ref phKey2))
+                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.CALG_SM2_SIGN, flag1, ref phKey2))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGenKey");
                     return rtnBase64P10;
@@ -767,7 +736,6 @@ namespace SyteTro
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptExportKey");
                     return rtnBase64P10;
                 }
-                string HexPublicKey2 = Hex.ToHexString(pbData2);
                 byte[] XCoordinate2 = pbData2.Skip(12).Take(32).ToArray();
                 byte[] YCoordinate2 = pbData2.Skip(76).Take(32).ToArray();
                 Array.Reverse(XCoordinate2);
@@ -787,7 +755,7 @@ namespace SyteTro
                     .Append(Hex.ToHexString(stEncrypttWrappedPubKey.YCoordinate))
                     .ToString();
 
-                X509Name subject = new X509Name(string.Format(subjectDN));
+                X509Name subject = new X509Name(subjectDN);
                 Asn1EncodableVector publicKeyInfo = new Asn1EncodableVector();
                 DerObjectIdentifier ai1 = new DerObjectIdentifier("1.2.840.10045.2.1");
                 DerObjectIdentifier ai2 = new DerObjectIdentifier("1.2.156.10197.1.301");
@@ -803,13 +771,11 @@ namespace SyteTro
                 if (certType == 2)
                 {
                     Asn1EncodableVector p10Attribute = new Asn1EncodableVector();
-                    Asn1EncodableVector pass1 = new Asn1EncodableVector();
-                    pass1.Add(PkcsObjectIdentifiers.Pkcs9AtChallengePassword);
-                    pass1.Add(new DerPrintableString(Encoding.UTF8.GetBytes("111111")));
-                    Asn1EncodableVector pass = pass1;
-                    Asn1EncodableVector exReq1 = new Asn1EncodableVector();
-                    exReq1.Add(new DerObjectIdentifier("1.2.840.113549.1.9.63"));
-                    Asn1EncodableVector exReq = exReq1;
+                    Asn1EncodableVector pass = new Asn1EncodableVector();
+                    pass.Add(PkcsObjectIdentifiers.Pkcs9AtChallengePassword);
+                    pass.Add(new DerPrintableString(Encoding.UTF8.GetBytes("111111")));
+                    Asn1EncodableVector exReq = new Asn1EncodableVector();
+                    exReq.Add(new DerObjectIdentifier("1.2.840.113549.1.9.63"));
                     Asn1EncodableVector attrValue = new Asn1EncodableVector();
                     SKFHelper.Struct_ECCPUBLICKEYBLOB po;
                     po = new SKFHelper.Struct_ECCPUBLICKEYBLOB();
@@ -859,11 +825,10 @@ namespace SyteTro
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptDestroyHash");
                 }
-                string selfsig = Hex.ToHexString(sigdata);
 
                 SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
                 signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
-                signBlob.r = sigdata.Skip(0).Take(32).ToArray();
+                signBlob.r = sigdata.Take(32).ToArray();
                 signBlob.s = sigdata.Skip(32).Take(32).ToArray();
                 Array.Reverse(signBlob.r);
                 Array.Reverse(signBlob.s);
@@ -926,9 +891,8 @@ namespace SyteTro
                                     if (iRes == 0)
                                     {
                                         IntPtr phContainer = IntPtr.Zero;
-                                        string containerName = container;
                                         SKFHelper.SKF_CreateContainer SKF_CreateContainer = (SKFHelper.SKF_CreateContainer)LibraryHelper.Invoke("SKF_CreateContainer", typeof(SKFHelper.SKF_CreateContainer));
-                                        iRes = SKF_CreateContainer(phApplication, containerName, out phContainer);//创建容器
+                                        iRes = SKF_CreateContainer(phApplication, container, out phContainer);//创建容器
                                         if (iRes == 0)
                                         {
                                             SKFHelper.SKF_GenECCKeyPair SKF_GenECCKeyPair = (SKFHelper.SKF_GenECCKeyPair)LibraryHelper.Invoke("SKF_GenECCKeyPair", typeof(SKFHelper.SKF_GenECCKeyPair));//产生Ecc密钥对保存在加密设备内部
@@ -944,10 +908,9 @@ namespace SyteTro
                                                     pks.BitLen = 64;
                                                     pks.XCoordinate = pBlob.Skip(36).Take(32).ToArray();
                                                     pks.YCoordinate = pBlob.Skip(100).Take(32).ToArray();
-                                                    string HexPublicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(pks.XCoordinate)).Append(Hex.ToHexString(pks.YCoordinate)).ToString();
-                                                    string publicKey = HexPublicKey;
+                                                    string publicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(pks.XCoordinate)).Append(Hex.ToHexString(pks.YCoordinate)).ToString();
 
-                                                    X509Name subject = new X509Name(string.Format(subjectDN));
+                                                    X509Name subject = new X509Name(subjectDN);
                                                     Asn1EncodableVector publicKeyInfo = new Asn1EncodableVector();
                                                     DerObjectIdentifier ai1 = new DerObjectIdentifier("1.2.840.10045.2.1");
                                                     DerObjectIdentifier ai2 = new DerObjectIdentifier("1.2.156.10197.1.301");
@@ -960,13 +923,11 @@ namespace SyteTro
                                                     if (certType == 2)
                                                     {
                                                         Asn1EncodableVector p10Attribute = new Asn1EncodableVector();
-                                                        Asn1EncodableVector pass1 = new Asn1EncodableVector();
-                                                        pass1.Add(PkcsObjectIdentifiers.Pkcs9AtChallengePassword);
-                                                        pass1.Add(new DerPrintableString(Encoding.UTF8.GetBytes("111111")));
-                                                        Asn1EncodableVector pass = pass1;
-                                                        Asn1EncodableVector exReq1 = new Asn1EncodableVector();
-                                                        exReq1.Add(new DerObjectIdentifier("1.2.840.113549.1.9.63"));
-                                                        Asn1EncodableVector exReq = exReq1;
+                                                        Asn1EncodableVector pass = new Asn1EncodableVector();
+                                                        pass.Add(PkcsObjectIdentifiers.Pkcs9AtChallengePassword);
+                                                        pass.Add(new DerPrintableString(Encoding.UTF8.GetBytes("111111")));
+                                                        Asn1EncodableVector exReq = new Asn1EncodableVector();
+                                                        exReq.Add(new DerObjectIdentifier("1.2.840.113549.1.9.63"));
                                                         Asn1EncodableVector attrValue = new Asn1EncodableVector();
                                                         SKFHelper.Struct_ECCPUBLICKEYBLOB po;
                                                         po = new SKFHelper.Struct_ECCPUBLICKEYBLOB();
@@ -992,8 +953,7 @@ namespace SyteTro
                                                     iRes = SKF_DigestInit(phDev, 1, pBlob, id, id.Length, out phHash);
                                                     byte[] aoDER = new DerSequence(TlistTemp).GetDerEncoded();
                                                     SKFHelper.SKF_Digest SKF_Digest = (SKFHelper.SKF_Digest)LibraryHelper.Invoke("SKF_Digest", typeof(SKFHelper.SKF_Digest));
-                                                    int Len = 0;
-                                                    Len = 32;
+                                                    int Len = 32;
                                                     Byte[] EncDataLen = new Byte[Len];
                                                     iRes = SKF_Digest(phHash, aoDER, aoDER.Length, EncDataLen, ref Len);
 
@@ -1004,8 +964,6 @@ namespace SyteTro
                                                     iRes = SKF_ECCSignData(phContainer, EncDataLen, 32, signBlob2);
                                                     signBlob.r = signBlob2.Skip(32).Take(32).ToArray();
                                                     signBlob.s = signBlob2.Skip(96).Take(32).ToArray();
-                                                    string d1 = Hex.ToHexString(signBlob.r);
-                                                    string d2 = Hex.ToHexString(signBlob.s);
                                                     AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
                                                     DerSequence bitString = new DerSequence(new DerInteger(new BigInteger(1, signBlob.r)), new DerInteger(new BigInteger(1, signBlob.s)));
                                                     DerBitString result = new DerBitString(bitString);
