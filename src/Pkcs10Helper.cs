@@ -233,15 +233,15 @@ namespace SyteTro
                                                 string id = "1234567812345678";
                                                 IntPtr phHash = IntPtr.Zero;
                                                 iRes = SKF_DigestInit(phDev, 1, pBlob, id, id.Length, out phHash);
-                                                byte[] EncDataLen = new DerSequence(TBCC).GetDerEncoded();
+                                                byte[] digest = new DerSequence(TBCC).GetDerEncoded();
                                                 SKFHelper.SKF_Digest SKF_Digest = (SKFHelper.SKF_Digest)LibraryHelper.Invoke("SKF_Digest", typeof(SKFHelper.SKF_Digest));
                                                 int Len = 32;
-                                                iRes = SKF_Digest(phHash, aoDER, aoDER.Length, EncDataLen, ref Len);
+                                                iRes = SKF_Digest(phHash, aoDER, aoDER.Length, digest, ref Len);
                                                 SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
                                                 signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
                                                 Byte[] signBlob2 = new Byte[128];
                                                 SKFHelper.SKF_ECCSignData SKF_ECCSignData = (SKFHelper.SKF_ECCSignData)LibraryHelper.Invoke("SKF_ECCSignData", typeof(SKFHelper.SKF_ECCSignData));
-                                                iRes = SKF_ECCSignData(phContainer, EncDataLen, 32, signBlob2);
+                                                iRes = SKF_ECCSignData(phContainer, digest, 32, signBlob2);
                                                 signBlob.r = signBlob2.Skip(32).Take(32).ToArray();
                                                 signBlob.s = signBlob2.Skip(96).Take(32).ToArray();
                                                 AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
@@ -334,7 +334,7 @@ namespace SyteTro
 
 
                                             int Len = 32;
-                                            Byte[] EncDataLen = new Byte[Len];
+                                            Byte[] digest = new Byte[Len];
 
                                             if (iRes == 0)
                                             {
@@ -346,13 +346,13 @@ namespace SyteTro
                                                 byte[] aoDER = new DerSequence(TBCC).GetDerEncoded();
 
                                                 SKFHelper.SKF_Digest SKF_Digest = (SKFHelper.SKF_Digest)LibraryHelper.Invoke("SKF_Digest", typeof(SKFHelper.SKF_Digest));
-                                                iRes = SKF_Digest(phHash, aoDER, aoDER.Length, EncDataLen, ref Len);
+                                                iRes = SKF_Digest(phHash, aoDER, aoDER.Length, digest, ref Len);
 
                                                 SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
                                                 signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
                                                 Byte[] signBlob2 = new Byte[128];
                                                 SKFHelper.SKF_ECCSignData SKF_ECCSignData = (SKFHelper.SKF_ECCSignData)LibraryHelper.Invoke("SKF_ECCSignData", typeof(SKFHelper.SKF_ECCSignData));
-                                                iRes = SKF_ECCSignData(phContainer, EncDataLen, 32, signBlob2);
+                                                iRes = SKF_ECCSignData(phContainer, digest, 32, signBlob2);
                                                 signBlob.r = signBlob2.Skip(32).Take(32).ToArray();
                                                 signBlob.s = signBlob2.Skip(96).Take(32).ToArray();
 
@@ -375,7 +375,7 @@ namespace SyteTro
             }
             catch (Exception ex)
             {
-                LogHelper.ShowMsg("GetSM2TWP104SKF:" + ex);
+                LogHelper.ShowMsg("GetSM2GMP104SKF:" + ex);
             }
             return rtnBase64CSR;
         }
@@ -427,13 +427,13 @@ namespace SyteTro
                 byte[] YCoordinate = pbData.Skip(76).Take(32).ToArray();
                 Array.Reverse(XCoordinate);
                 Array.Reverse(YCoordinate);
-                CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB stEncrypttWrappedPubKey;
-                stEncrypttWrappedPubKey = new CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB();
-                stEncrypttWrappedPubKey.BitLen = 64;
-                stEncrypttWrappedPubKey.XCoordinate = XCoordinate;
-                stEncrypttWrappedPubKey.YCoordinate = YCoordinate;
-                string publicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(stEncrypttWrappedPubKey.XCoordinate))
-                    .Append(Hex.ToHexString(stEncrypttWrappedPubKey.YCoordinate))
+                CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB signPubKey;
+                signPubKey = new CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB();
+                signPubKey.BitLen = 64;
+                signPubKey.XCoordinate = XCoordinate;
+                signPubKey.YCoordinate = YCoordinate;
+                string publicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(signPubKey.XCoordinate))
+                    .Append(Hex.ToHexString(signPubKey.YCoordinate))
                     .ToString();
 
 
@@ -519,10 +519,10 @@ namespace SyteTro
                     return rtnBase64P10;
                 }
 
-                UInt32 pro1 = (UInt32)CryptoAPIHelper.RSA_KEY_EXPORTABLE_PFLAG.RSA_1024BITKEY;
+                UInt32 flag1 = (UInt32)CryptoAPIHelper.RSA_KEY_EXPORTABLE_PFLAG.RSA_1024BITKEY;
                 int PublicKeyLength1 = 128;
                 IntPtr phKey1 = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.AT_KEYEXCHANGE, pro1, ref phKey1))
+                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.AT_KEYEXCHANGE, flag1, ref phKey1))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGenKey");
                     return rtnBase64P10;
@@ -560,15 +560,15 @@ namespace SyteTro
 
 
 
-                UInt32 pro2 = (UInt32)CryptoAPIHelper.RSA_KEY_EXPORTABLE_PFLAG.RSA_2048BITKEY;
+                UInt32 flag2 = (UInt32)CryptoAPIHelper.RSA_KEY_EXPORTABLE_PFLAG.RSA_2048BITKEY;
                 int PublicKeyLength2 = 256;
                 if (keylength == 1024)
                 {
-                    pro2 = (UInt32)CryptoAPIHelper.RSA_KEY_EXPORTABLE_PFLAG.RSA_1024BITKEY;
+                    flag2 = (UInt32)CryptoAPIHelper.RSA_KEY_EXPORTABLE_PFLAG.RSA_1024BITKEY;
                     PublicKeyLength2 = 128;
                 }
                 IntPtr phKey2 = IntPtr.Zero;
-                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.AT_SIGNATURE, pro2, ref phKey2))
+                if (!CryptoAPIHelper.CryptGenKey(phProv, CryptoAPIHelper.AT_SIGNATURE, flag2, ref phKey2))
                 {
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptGenKey");
                     return rtnBase64P10;
@@ -740,19 +740,19 @@ namespace SyteTro
                 byte[] YCoordinate2 = pbData2.Skip(76).Take(32).ToArray();
                 Array.Reverse(XCoordinate2);
                 Array.Reverse(YCoordinate2);
-                CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB stEncrypttWrappedPubKey;
-                stEncrypttWrappedPubKey = new CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB();
-                stEncrypttWrappedPubKey.BitLen = 64;
-                stEncrypttWrappedPubKey.XCoordinate = XCoordinate2;
-                stEncrypttWrappedPubKey.YCoordinate = YCoordinate2;
+                CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB signPubKey;
+                signPubKey = new CryptoAPIHelper.Struct_SM2PUBLICKEYBLOB();
+                signPubKey.BitLen = 64;
+                signPubKey.XCoordinate = XCoordinate2;
+                signPubKey.YCoordinate = YCoordinate2;
 
 
 
 
 
 
-                string publicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(stEncrypttWrappedPubKey.XCoordinate))
-                    .Append(Hex.ToHexString(stEncrypttWrappedPubKey.YCoordinate))
+                string publicKey = new StringBuilder().Append("04").Append(Hex.ToHexString(signPubKey.XCoordinate))
+                    .Append(Hex.ToHexString(signPubKey.YCoordinate))
                     .ToString();
 
                 X509Name subject = new X509Name(subjectDN);
@@ -844,7 +844,7 @@ namespace SyteTro
             }
             catch (Exception ex)
             {
-                LogHelper.ShowMsg("GetRSACFCAP10:" + ex);
+                LogHelper.ShowMsg("GetSM2CFCAP10:" + ex);
                 
             }
 
@@ -954,14 +954,14 @@ namespace SyteTro
                                                     byte[] aoDER = new DerSequence(TlistTemp).GetDerEncoded();
                                                     SKFHelper.SKF_Digest SKF_Digest = (SKFHelper.SKF_Digest)LibraryHelper.Invoke("SKF_Digest", typeof(SKFHelper.SKF_Digest));
                                                     int Len = 32;
-                                                    Byte[] EncDataLen = new Byte[Len];
-                                                    iRes = SKF_Digest(phHash, aoDER, aoDER.Length, EncDataLen, ref Len);
+                                                    Byte[] digest = new Byte[Len];
+                                                    iRes = SKF_Digest(phHash, aoDER, aoDER.Length, digest, ref Len);
 
                                                     SKFHelper.Struct_ECCSIGNATUREBLOB signBlob;
                                                     signBlob = new SKFHelper.Struct_ECCSIGNATUREBLOB();
                                                     Byte[] signBlob2 = new Byte[128];
                                                     SKFHelper.SKF_ECCSignData SKF_ECCSignData = (SKFHelper.SKF_ECCSignData)LibraryHelper.Invoke("SKF_ECCSignData", typeof(SKFHelper.SKF_ECCSignData));
-                                                    iRes = SKF_ECCSignData(phContainer, EncDataLen, 32, signBlob2);
+                                                    iRes = SKF_ECCSignData(phContainer, digest, 32, signBlob2);
                                                     signBlob.r = signBlob2.Skip(32).Take(32).ToArray();
                                                     signBlob.s = signBlob2.Skip(96).Take(32).ToArray();
                                                     AlgorithmIdentifier algorithm2 = new AlgorithmIdentifier(GMObjectIdentifiers.sm2sign_with_sm3);
@@ -985,7 +985,7 @@ namespace SyteTro
             }
             catch (Exception ex)
             {
-                LogHelper.ShowMsg("GetSM2CFCAP10:" + ex); 
+                LogHelper.ShowMsg("GetSKFCFCAP10:" + ex); 
 
             }
             return rtnBase64P10;
