@@ -6,6 +6,7 @@ using System.Linq;
 using Org.BouncyCastle.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.Utilities.Encoders;
 using Org.BouncyCastle.Asn1.Pkcs;
 
@@ -38,27 +39,27 @@ namespace SyteTro
             {
 
                 TWUserInfoModel certInfo = dataModel.certInfo;
-                byte[] XCoordinate = new byte[32];
+                byte[] zeroPad = new byte[32];
                 // 解析base64的数字信封
                 byte[] bytes = System.Convert.FromBase64String(certInfo.sm2EnvelopedKey);
                 Org.BouncyCastle.Asn1.Asn1Sequence seq = Org.BouncyCastle.Asn1.Asn1Sequence.GetInstance(bytes);
-                byte[] encCIPHERIoder = seq[1].GetEncoded();
+                byte[] cipherBlobDer = seq[1].GetEncoded();
 
-                Org.BouncyCastle.Asn1.Asn1Sequence point = Org.BouncyCastle.Asn1.Asn1Sequence.GetInstance(encCIPHERIoder);
+                Org.BouncyCastle.Asn1.Asn1Sequence point = Org.BouncyCastle.Asn1.Asn1Sequence.GetInstance(cipherBlobDer);
                 // ECCCipherBlob - 转16进制数组
                 byte[] xCoordinateBytes = ((Org.BouncyCastle.Asn1.DerInteger)point[0]).Value.ToByteArray();
                 string pointX = Hex.ToHexString(xCoordinateBytes).PadLeft(128, '0');
-                xCoordinateBytes = Org.BouncyCastle.Utilities.Encoders.Hex.Decode(pointX);
+                xCoordinateBytes = Hex.Decode(pointX);
                 byte[] yCoordinateBytes = ((Org.BouncyCastle.Asn1.DerInteger)point[1]).Value.ToByteArray();
                 string pointY = Hex.ToHexString(yCoordinateBytes).PadLeft(128, '0');
-                yCoordinateBytes = Org.BouncyCastle.Utilities.Encoders.Hex.Decode(pointY);
+                yCoordinateBytes = Hex.Decode(pointY);
                 //HASH值
-                byte[] hashByte = ((Org.BouncyCastle.Asn1.Asn1OctetString)(Org.BouncyCastle.Asn1.DerOctetString)point[2]).GetOctets();
+                byte[] hashByte = ((Asn1OctetString)point[2]).GetOctets();
                 //密文
-                byte[] cipherTextByte = ((Org.BouncyCastle.Asn1.Asn1OctetString)(Org.BouncyCastle.Asn1.DerOctetString)point[3]).GetOctets();
+                byte[] cipherTextByte = ((Asn1OctetString)point[3]).GetOctets();
                 int cipherTextLen = cipherTextByte.Length;
-                string cipherTest = Hex.ToHexString(cipherTextByte).PadRight(512, '0');
-                cipherTextByte = Org.BouncyCastle.Utilities.Encoders.Hex.Decode(cipherTest);
+                string cipherHex = Hex.ToHexString(cipherTextByte).PadRight(512, '0');
+                cipherTextByte = Hex.Decode(cipherHex);
 
                 SKFHelper.Struct_ECCCIPHERBLOB ecc_cipherBlob = new SKFHelper.Struct_ECCCIPHERBLOB();
                 ecc_cipherBlob.XCoordinate = xCoordinateBytes;
@@ -70,24 +71,24 @@ namespace SyteTro
                 byte[] encPublicKeyBytes = ((Org.BouncyCastle.Asn1.DerBitString)seq[2]).GetOctets();
                 SKFHelper.Struct_ECCPUBLICKEYBLOB2 pbKey2 = new SKFHelper.Struct_ECCPUBLICKEYBLOB2();
                 pbKey2.BitLen = 256;
-                pbKey2.XCoordinate = XCoordinate.Concat<byte>(encPublicKeyBytes.Skip(1).Take(32)).ToArray<byte>(); ;
-                pbKey2.YCoordinate = XCoordinate.Concat<byte>(encPublicKeyBytes.Skip(33).Take(32)).ToArray<byte>(); ;
+                pbKey2.XCoordinate = zeroPad.Concat(encPublicKeyBytes.Skip(1).Take(32)).ToArray();
+                pbKey2.YCoordinate = zeroPad.Concat(encPublicKeyBytes.Skip(33).Take(32)).ToArray();
 
 
 
 
 
-                byte[] encPrivateKeyBytes = XCoordinate.Concat(((Org.BouncyCastle.Asn1.DerBitString)seq[3]).GetOctets()).ToArray();
+                byte[] encPrivateKeyBytes = zeroPad.Concat(((Org.BouncyCastle.Asn1.DerBitString)seq[3]).GetOctets()).ToArray();
 
                 NotHostingDLLHandler dllHandler = new NotHostingDLLHandler(skfPath);
                 SKFHelper.SKF_EnumDev enumDev = (SKFHelper.SKF_EnumDev)dllHandler.Invoke("SKF_EnumDev", typeof(SKFHelper.SKF_EnumDev));
                 IntPtr pszNameList = IntPtr.Zero;//此变量存储返回的字符串地址 
-                int retVal = enumDev((bool)true, null, out pszNameList);
+                int retVal = enumDev(true, null, out pszNameList);
                 if (retVal == 0)
                 {
-                    StringBuilder s2 = new StringBuilder((int)pszNameList);
-                    enumDev((bool)true, s2, out pszNameList);
-                    string devName = s2.ToString();
+                    StringBuilder nameList = new StringBuilder((int)pszNameList);
+                    enumDev(true, nameList, out pszNameList);
+                    string devName = nameList.ToString();
                     SKFHelper.SKF_ConnectDev connectDev = (SKFHelper.SKF_ConnectDev)dllHandler.Invoke("SKF_ConnectDev", typeof(SKFHelper.SKF_ConnectDev));
                     IntPtr phDev = IntPtr.Zero;
                     retVal = connectDev(devName, out phDev);
@@ -111,7 +112,7 @@ namespace SyteTro
                                 {
                                     SKFHelper.SKF_OpenContainer openContainer = (SKFHelper.SKF_OpenContainer)dllHandler.Invoke("SKF_OpenContainer", typeof(SKFHelper.SKF_OpenContainer));
                                     IntPtr phContainer = IntPtr.Zero;
-                                    retVal = openContainer(phApp, szContainerName.ToString(), out phContainer);
+                                    retVal = openContainer(phApp, szContainerName, out phContainer);
                                     if (retVal == 0)
                                     {
                                         SKFHelper.SKF_VerifyPIN verifyPIN = (SKFHelper.SKF_VerifyPIN)dllHandler.Invoke("SKF_VerifyPIN", typeof(SKFHelper.SKF_VerifyPIN));
@@ -125,10 +126,10 @@ namespace SyteTro
                                             Console.WriteLine("SKF_ImportSignCertificate:" + retVal);
                                             if (retVal == 0)
                                             {
-                                                SKFHelper.SKF_ImportECCKeyPair eccTest = (SKFHelper.SKF_ImportECCKeyPair)dllHandler.Invoke("SKF_ImportECCKeyPair", typeof(SKFHelper.SKF_ImportECCKeyPair));
+                                                SKFHelper.SKF_ImportECCKeyPair importECCKeyPair = (SKFHelper.SKF_ImportECCKeyPair)dllHandler.Invoke("SKF_ImportECCKeyPair", typeof(SKFHelper.SKF_ImportECCKeyPair));
                                                 byte[] bytes_env = StructToBytes(new SKFHelper.Struct_ENVELOPEDKEYBLOB() { Version = 0x01, ulSymmAlgID = 0x00000401, ulBits = 256, cbEncryptedPriKey = encPrivateKeyBytes, PubKey = pbKey2, ECCCipherBlob = ecc_cipherBlob });
 
-                                                retVal = eccTest(phContainer, bytes_env);
+                                                retVal = importECCKeyPair(phContainer, bytes_env);
 
                                                 if (retVal == 0)
                                                 {
@@ -182,11 +183,11 @@ namespace SyteTro
         /// <returns></returns>
         private static byte[] GetSM2PRIVATEKEYBLOB(string encryptCert_PrivateData)
         {
-            int lable_lenght1 = int.Parse(encryptCert_PrivateData.Substring(64, 16));
-            string label1 = encryptCert_PrivateData.Substring(80, lable_lenght1);
+            int labelLength1 = int.Parse(encryptCert_PrivateData.Substring(64, 16));
+            string label1 = encryptCert_PrivateData.Substring(80, labelLength1);
             label1 = label1.Replace(",", "");
 
-            byte[] key = ((Org.BouncyCastle.Asn1.Asn1OctetString) GetKeyDerOctetString(label1)).GetOctets();
+            byte[] key = GetKeyDerOctetString(label1).GetOctets();
             int key_length = key.Length;
             IntPtr ptr = Marshal.AllocCoTaskMem(Marshal.SizeOf(key_length) * key.Length);
             Marshal.Copy(key, 0, ptr, key.Length);
@@ -218,7 +219,7 @@ namespace SyteTro
 
             int bitlen = 1024;
             Org.BouncyCastle.Asn1.DerOctetString label = GetKeyDerOctetString(encryptedPrivateKey);
-            byte[] encryptedPrivateData = ((Org.BouncyCastle.Asn1.Asn1OctetString)label).GetOctets();
+            byte[] encryptedPrivateData = label.GetOctets();
 
             // 使用对称密钥解密
             byte[] privateData = DesCrypto.Decrypt3Des(encryptedPrivateData, key, CipherMode.ECB, "12345678", PaddingMode.None);
@@ -227,24 +228,24 @@ namespace SyteTro
 
             // 生成最终的RSA私钥数据结构
             RsaPrivateKeyStructure rsaPrivateKeyStructure = RsaPrivateKeyStructure.GetInstance(privateData);
-            byte[] modulus = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 8, rsaPrivateKeyStructure.Modulus); Array.Reverse(modulus);
-            byte[] prime1 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Prime1); Array.Reverse(prime1);
-            byte[] prime2 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Prime2); Array.Reverse(prime2);
-            byte[] exponent1 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Exponent1); Array.Reverse(exponent1);
-            byte[] exponent2 = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Exponent2); Array.Reverse(exponent2);
-            byte[] coefficient = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Coefficient); Array.Reverse(coefficient);
-            byte[] privateExponent = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(bitlen / 8, rsaPrivateKeyStructure.PrivateExponent); Array.Reverse(privateExponent);
+            byte[] modulus = BigIntegers.AsUnsignedByteArray(bitlen / 8, rsaPrivateKeyStructure.Modulus); Array.Reverse(modulus);
+            byte[] prime1 = BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Prime1); Array.Reverse(prime1);
+            byte[] prime2 = BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Prime2); Array.Reverse(prime2);
+            byte[] exponent1 = BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Exponent1); Array.Reverse(exponent1);
+            byte[] exponent2 = BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Exponent2); Array.Reverse(exponent2);
+            byte[] coefficient = BigIntegers.AsUnsignedByteArray(bitlen / 16, rsaPrivateKeyStructure.Coefficient); Array.Reverse(coefficient);
+            byte[] privateExponent = BigIntegers.AsUnsignedByteArray(bitlen / 8, rsaPrivateKeyStructure.PrivateExponent); Array.Reverse(privateExponent);
 
 
             PUBLICKEYSTRUC publickeystruc = new PUBLICKEYSTRUC();
-            publickeystruc.bType = (byte)0x07;
-            publickeystruc.bVersion = (byte)0x02;
-            publickeystruc.reserved = (byte)0x0000;
-            publickeystruc.aiKeyAlg = (uint)0x0000A400;
+            publickeystruc.bType = 0x07;
+            publickeystruc.bVersion = 0x02;
+            publickeystruc.reserved = 0x0000;
+            publickeystruc.aiKeyAlg = 0x0000A400;
             RSAPUBKEY rsapubkey = new RSAPUBKEY();
-            rsapubkey.magic = (uint)0x32415352;
-            rsapubkey.bitlen = (uint)0x00000400;
-            rsapubkey.pubexp = (uint)0x00010001;
+            rsapubkey.magic = 0x32415352;
+            rsapubkey.bitlen = (uint)bitlen;
+            rsapubkey.pubexp = 0x00010001;
 
             byte[] publicDatastruc = StructToBytes(publickeystruc);
             byte[] publicDatarsap = StructToBytes(rsapubkey);
@@ -269,23 +270,23 @@ namespace SyteTro
         {
             int bitlen = 2048;
 
-            int lable_lenght1 = int.Parse(encryptCert_PrivateData.Substring(48, 16));
-            string label1 = encryptCert_PrivateData.Substring(64, lable_lenght1);
-            int lable_lenght2 = int.Parse(encryptCert_PrivateData.Substring(64 + lable_lenght1, 16));
-            string label2 = encryptCert_PrivateData.Substring(64 + lable_lenght1 + 16, lable_lenght2);
+            int labelLength1 = int.Parse(encryptCert_PrivateData.Substring(48, 16));
+            string label1 = encryptCert_PrivateData.Substring(64, labelLength1);
+            int labelLength2 = int.Parse(encryptCert_PrivateData.Substring(64 + labelLength1, 16));
+            string label2 = encryptCert_PrivateData.Substring(64 + labelLength1 + 16, labelLength2);
 
             label1 = label1.Replace(",", "");
             label2 = label2.Replace(",", "");
 
             DerInteger version = new DerInteger(1);
-            DerObjectIdentifier tyte = new DerObjectIdentifier("1.2.840.113549.1.1.1");
+            DerObjectIdentifier rsaEncryption = new DerObjectIdentifier("1.2.840.113549.1.1.1");
             DerObjectIdentifier derObjectIdentifier = new DerObjectIdentifier("1.3.6.1.4.1.4929.1.7");
             DerOctetString label_p1 = GetKeyDerOctetString(label1);
 
             DerOctetString label_p2 = GetKeyDerOctetString(label2);
 
 
-            byte[] labelEncoder = new Org.BouncyCastle.Asn1.DerSequence(version, tyte, derObjectIdentifier, label_p1, label_p2).GetEncoded();
+            byte[] labelEncoder = new DerSequence(version, rsaEncryption, derObjectIdentifier, label_p1, label_p2).GetEncoded();
             int key_length = labelEncoder.Length;
             IntPtr ptr = Marshal.AllocCoTaskMem(Marshal.SizeOf(key_length) * labelEncoder.Length);
             Marshal.Copy(labelEncoder, 0, ptr, labelEncoder.Length);
@@ -335,8 +336,6 @@ namespace SyteTro
                 {
                     byte[] PRIVATEKEYBLOB = GetSM2PRIVATEKEYBLOB(encryptCert_PrivateData);
 
-                    string str11 = Hex.ToHexString(PRIVATEKEYBLOB);
-
                     prov  = IntPtr.Zero;
                     if (!CryptoAPIHelper.CryptAcquireContext(ref prov, container, provider, CryptoAPIHelper.PROV_RSA_FULL, CryptoAPIHelper.CRYPT_VERIFYCONTEXT))
                     {
@@ -361,12 +360,12 @@ namespace SyteTro
                 else
                 {
 
-                    int key_lenth = int.Parse(encryptCert_PrivateData.Substring(48, 16));
-                    string key1 = encryptCert_PrivateData.Substring(64, key_lenth);
+                    int key1Length = int.Parse(encryptCert_PrivateData.Substring(48, 16));
+                    string key1 = encryptCert_PrivateData.Substring(64, key1Length);
 
 
-                    int key_lenth2 = int.Parse(encryptCert_PrivateData.Substring(64 + key_lenth, 16));
-                    string key2 = encryptCert_PrivateData.Substring(64 + key_lenth + 16, key_lenth2);
+                    int key2Length = int.Parse(encryptCert_PrivateData.Substring(64 + key1Length, 16));
+                    string key2 = encryptCert_PrivateData.Substring(64 + key1Length + 16, key2Length);
 
                     key1 = key1.Replace(",", "");
                     key2 = key2.Replace(",", "");
