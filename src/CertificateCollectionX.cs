@@ -11,7 +11,7 @@ namespace SyteTro
     {
         private int size;
         private string providerModuleName;
-        private int cF_KeyUsage;
+        private int cfKeyUsage;
         /// <summary>
         /// 证书集合
         /// </summary>
@@ -85,7 +85,7 @@ namespace SyteTro
 
         public int CF_KeyUsage
         {
-            set { cF_KeyUsage = value; }
+            set { cfKeyUsage = value; }
         }
     }
 }

@@ -390,8 +390,8 @@ namespace SyteTro
             GetKeyCAEntity();
             if (cAEntity == null) { return "-1@-1"; }
             int errCount = 0;
-            SKFHelper sKFHelper = new SKFHelper();
-            return sKFHelper.VerifyPIN(keyEntity.skfPath, szPIN, ref errCount).ToString()+"@"+ errCount.ToString();
+            SKFHelper skfHelper = new SKFHelper();
+            return skfHelper.VerifyPIN(keyEntity.skfPath, szPIN, ref errCount).ToString()+"@"+ errCount.ToString();
         }
         /// <summary>
         /// 对称解密
@@ -407,7 +407,6 @@ namespace SyteTro
         }
         private string GetStrSessionKey64(string sDstFileName)
         {
-            string DocPath = sDstFileName;
             int nMagic1 = 0x31544731;
             int nMagic2 = 0x31544732;
             int nMagic3 = 0x31544733;
@@ -417,7 +416,7 @@ namespace SyteTro
             BinaryReader br = null;
             try
             {
-                fs = File.OpenRead(DocPath);
+                fs = File.OpenRead(sDstFileName);
 
                 //声明fs操作的二进制对象
                 br = new BinaryReader(fs);

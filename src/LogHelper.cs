@@ -65,8 +65,8 @@ namespace SyteTro
                     Directory.CreateDirectory(LogFilePath);
                 }
                 string time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-                string LogFileUrl = LogFilePath + "/" + DateTime.Now.ToString("yyyy-MM-dd") + ".log"; //路径            
-                using (StreamWriter sw = File.AppendText(LogFileUrl))
+                string LogFile = LogFilePath + "/" + DateTime.Now.ToString("yyyy-MM-dd") + ".log"; //路径            
+                using (StreamWriter sw = File.AppendText(LogFile))
                 {
                     string content = time + ": " + msg;
                     sw.WriteLine(content);

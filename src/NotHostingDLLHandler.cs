@@ -12,7 +12,7 @@ namespace SyteTro
         /// <summary>
         /// Module handle shared by Invoke and Dispose, set once in the constructor.
         /// </summary>
-        private IntPtr libr;
+        private IntPtr hModule;
         [DllImport("Kernel32.dll", EntryPoint = "LoadLibrary")]
         private static extern IntPtr LoadLibrary(string path);
 
@@ -25,7 +25,7 @@ namespace SyteTro
 
         public NotHostingDLLHandler(string path)
         {
-            libr = LoadLibrary(path);
+            hModule = LoadLibrary(path);
             LogHelper.ShowMsg("LoadLibrary=" + path);
         }
         public Delegate Invoke(string funName, Type type)
@@ -33,7 +33,7 @@ namespace SyteTro
             Delegate r = null;
             try
             {
-                IntPtr s = GetProcAddress(libr, funName);
+                IntPtr s = GetProcAddress(hModule, funName);
                 // A zero pointer from a missing export makes this call throw, so Invoke then
                 // returns null.
                 r = Marshal.GetDelegateForFunctionPointer(s, type);
@@ -53,15 +53,15 @@ namespace SyteTro
             Dispose(true);
             GC.SuppressFinalize(this);
         }
-        protected void Dispose(bool Diposing)
+        protected void Dispose(bool disposing)
         {
             if (!IsDisposed)
             {
                 // Only an explicit Dispose frees the library; the finalizer path just sets the
                 // flag.
-                if (Diposing)
+                if (disposing)
                 {
-                    FreeLibrary(libr);
+                    FreeLibrary(hModule);
                     LogHelper.ShowMsg("FreeLibrary");
                 }
             }

@@ -44,7 +44,7 @@ namespace SyteTro
                     CryptoAPIHelper.showWin32Error(Marshal.GetLastWin32Error(), "CryptSignHashA");
                     return null;
                     }
-                sig = new byte[(int)SigLength];
+                sig = new byte[SigLength];
 
                 if (!CryptoAPIHelper.CryptSignHashA(hHash, CryptoAPIHelper.AT_SIGNATURE, null, 0, sig, ref SigLength))
                     {
